@@ -1,0 +1,6 @@
+/// <summary>
+/// Refresh takes and returns nothing, so it works purely through side effects.
+/// </summary>
+internal interface IRefreshable {
+    void Refresh();
+}
