@@ -1,0 +1,5 @@
+/// <summary>
+/// The value that IValueResolver.Resolve hands back.
+/// </summary>
+internal class bd {
+}
