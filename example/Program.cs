@@ -10,6 +10,7 @@ namespace Example
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("example-data-").FullName);
 
             Part003.RunPureJobs();
+            Part005.Run();
         }
 
         public static void Print(string job, string what, object? result)

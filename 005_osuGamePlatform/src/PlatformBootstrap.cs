@@ -160,6 +160,14 @@ namespace osu.Game.Platform
         private const string resource_name = "osu.Game.Platform.r";
         public static bool Available => typeof(RuntimeData).Assembly.GetManifestResourceInfo(resource_name) != null;
 
+        public static bool TryRead(out byte[] key, out string keyId)
+        {
+            // The key lies hidden in the embedded program, which is neither shipped nor decoded here, so there is no key.
+            key = Array.Empty<byte>();
+            keyId = string.Empty;
+            return false;
+        }
+
         private static bool run(ReadOnlySpan<byte> program, Span<byte> output)
         {
             Span<byte> registers = stackalloc byte[8];
