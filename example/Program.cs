@@ -8,7 +8,9 @@ namespace Example
         {
             // Set before LivePpCounterPatch is first touched: it reads its select-pp.json cache at type start.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("example-data-").FullName);
+            Part001.SetEnvironment();
 
+            Part001.Run();
             Part003.RunPureJobs();
             Part005.Run();
         }

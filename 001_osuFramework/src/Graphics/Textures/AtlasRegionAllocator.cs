@@ -22,9 +22,6 @@ namespace osu.Framework.Graphics.Textures
             cursorX = usableBounds.X;
             cursorY = usableBounds.Y;
             currentRowHeight = 0;
-            // The whole area starts as one free rectangle, so early allocations come from the free
-            // list rather than the cursor.
-            freeRects.Add(usableBounds);
         }
 
         /// <summary>
@@ -178,7 +175,6 @@ namespace osu.Framework.Graphics.Textures
             lock (lockObject)
             {
                 freeRects.Clear();
-                freeRects.Add(usableBounds);
                 cursorX = usableBounds.X;
                 cursorY = usableBounds.Y;
                 currentRowHeight = 0;

@@ -1,0 +1,307 @@
+// Part 001: the framework's additions, with the example playing the framework around them.
+using System.Diagnostics;
+using System.Diagnostics.Tracing;
+using osu.Framework.Audio.Track;
+using osu.Framework.Configuration;
+using osu.Framework.Graphics;
+using osu.Framework.Graphics.Containers;
+using osu.Framework.Graphics.Performance;
+using osu.Framework.Graphics.Primitives;
+using osu.Framework.Graphics.Rendering;
+using osu.Framework.Graphics.Rendering.Deferred;
+using osu.Framework.Graphics.Rendering.Vertices;
+using osu.Framework.Graphics.Textures;
+using osu.Framework.Graphics.Veldrid;
+using osu.Framework.Input;
+using osu.Framework.Input.StateChanges;
+using osu.Framework.IO.Stores;
+using osu.Framework.Logging;
+using osu.Framework.Statistics;
+using osuTK;
+using osuTK.Graphics;
+using Veldrid;
+using static Example.Program;
+
+namespace Example
+{
+    public static class Part001
+    {
+        /// <summary>The switches that the framework reads once at type start.</summary>
+        public static void SetEnvironment()
+        {
+            Environment.SetEnvironmentVariable("DRARAZO_PERF_SOURCE_LOGGING", "1");
+            Environment.SetEnvironmentVariable("DRARAZO_UPDATE_PHASE_DIAGNOSTICS", "1");
+            Environment.SetEnvironmentVariable("DRARAZO_ATLAS_REGION_ALLOCATOR", "1");
+            Environment.SetEnvironmentVariable("DRARAZO_DEFERRED_MIDFRAME_FLUSH", "1");
+            Environment.SetEnvironmentVariable("DRARAZO_DEFERRED_MIDFRAME_FLUSH_PERCENT", "55");
+        }
+
+        public static void Run()
+        {
+            Console.WriteLine("== Part 001: framework ==");
+            atlasRegions();
+            glyphPages();
+            pixelAccounting();
+            defaultQuadBatch();
+            freezeDetector();
+            updatePhases();
+            updateTree();
+            inputLatency();
+            stutterTrace();
+            trackPreparation();
+            performanceSwitches();
+            readbackSwizzle();
+            deviceLossFallback();
+        }
+
+        private static void atlasRegions()
+        {
+            var allocator = new AtlasRegionAllocator(new RectangleI(0, 0, 100, 100));
+            var first = allocator.Allocate(60, 60, 0);
+            Print("F1", "Allocate(60x60)", first);
+            Print("F1", "Allocate(30x20, padding 2)", allocator.Allocate(30, 20, 2));
+            allocator.Free(first!.Value, 0);
+            Print("F1", "Free(first), free rectangles", allocator.FreeRectCount);
+            Print("F1", "Allocate(50x50) reuses the freed region", allocator.Allocate(50, 50, 0));
+            Print("F1", "Allocate(120x10), too large", allocator.Allocate(120, 10, 0));
+            Print("F1", "counters allocate/free/merge", $"{allocator.AllocateCount}/{allocator.FreeCount}/{allocator.MergeCount}");
+            Print("F1", "FragmentationRatio", allocator.FragmentationRatio);
+        }
+
+        private static void glyphPages()
+        {
+            var cache = new RawGlyphPageCache(100);
+            cache.Add("font-a:0", new byte[40]);
+            cache.Add("font-a:1", new byte[40]);
+            Print("F2", "Get(font-a:0) refreshes it", cache.Get("font-a:0") != null);
+            cache.Add("font-b:0", new byte[40]);
+            Print("F2", "third page evicts the least recently used, Get(font-a:1)", cache.Get("font-a:1")?.Length);
+            Print("F2", "Get(font-a:0)", cache.Get("font-a:0")?.Length);
+            Print("F2", "CachedBytes", cache.CachedBytes);
+            Print("F2", "CanCache(0)", cache.CanCache(0));
+        }
+
+        private static void pixelAccounting()
+        {
+            long before = FrameStatistics.Get(StatisticsCounterType.Pixels);
+            PixelSourceStatistics.SetCurrentSource("slider-body");
+            DrarazoRendererExtensions.RecordCustomMeshPixels(12000);
+            PixelSourceStatistics.SetCurrentSource("cursor-trail");
+            DrarazoRendererExtensions.RecordCustomMeshPixels(800);
+            DrarazoRendererExtensions.RecordCustomMeshPixels(-50);
+            Print("F3", "snapshot", string.Join(", ", PixelSourceStatistics.TakeSnapshot().Select(p => $"{p.Key}={p.Value}")));
+            Print("F3", "frame Pixels added", FrameStatistics.Get(StatisticsCounterType.Pixels) - before);
+        }
+
+        private static void defaultQuadBatch()
+        {
+            var renderer = new VeldridRenderer();
+            var colour = new Color4(0.2f, 0.4f, 0.6f, 1);
+            renderer.AddDefaultBatchQuad(
+                new TexturedVertex2D { Position = new Vector2(0, 0), Colour = colour },
+                new TexturedVertex2D { Position = new Vector2(8, 0), Colour = colour },
+                new TexturedVertex2D { Position = new Vector2(8, 8), Colour = colour },
+                new TexturedVertex2D { Position = new Vector2(0, 8), Colour = colour });
+            Print("F4", "vertices in the default quad batch", renderer.DefaultQuadBatch.Count);
+        }
+
+        private static void freezeDetector()
+        {
+            FreezeDetector.IsEnabled = true;
+            var detector = new FreezeDetector("Update") { CooldownMs = 200 };
+            Thread.Sleep(250);
+            int before = Logger.Entries.Count(e => e.Message.StartsWith("[FreezeDetector]"));
+            detector.NewFrame(16.7);
+            detector.NewFrame(48);
+            detector.NewFrame(75);
+            Print("F5", "frames 16.7, 48 and 75 ms (75 inside the 200 ms cooldown), slow-frame lines", Logger.Entries.Count(e => e.Message.StartsWith("[FreezeDetector]")) - before);
+            Thread.Sleep(250);
+            detector.NewFrame(31);
+            Print("F5", "frame 31 ms after the cooldown", Logger.Entries.Last().Message);
+            FreezeDetector.IsEnabled = false;
+        }
+
+        private static void updatePhases()
+        {
+            var watch = Stopwatch.StartNew();
+            int frames = 0;
+            while (!Logger.Entries.Any(e => e.Message.StartsWith("DRARAZO_UPDATE_PHASE")) && watch.ElapsedMilliseconds < 3000)
+            {
+                UpdateFramePhaseDiagnostics.BeginFrame();
+                UpdateFramePhaseDiagnostics.UpdateNode();
+                UpdateFramePhaseDiagnostics.UpdateNode();
+                UpdateFramePhaseDiagnostics.Transform(Stopwatch.Frequency / 10000);
+                Thread.Sleep(100);
+                UpdateFramePhaseDiagnostics.EndFrame(Stopwatch.Frequency / 1000, Stopwatch.Frequency / 2000, Stopwatch.Frequency / 4000);
+                frames++;
+            }
+
+            Print("F6", "frames until the phase line", frames);
+        }
+
+        private class Playfield : Container<Drawable>
+        {
+        }
+
+        private class HitCircle : Drawable
+        {
+        }
+
+        private static void updateTree()
+        {
+            var root = new Playfield { Name = "playfield" };
+            var circle = new HitCircle { Name = "circle 1" };
+            root.Add(circle);
+
+            long start = Stopwatch.GetTimestamp();
+            UpdateTreeDiagnostics.BeginFrame(root);
+            UpdateTreeDiagnostics.EnterNode(circle);
+            Thread.Sleep(35);
+            UpdateTreeDiagnostics.ExitNode();
+            Thread.Sleep(20);
+            UpdateTreeDiagnostics.EndFrame();
+            int before = Logger.Entries.Count;
+            UpdateTreeDiagnostics.ReportFrame(Stopwatch.GetTimestamp() - start);
+            Print("F7", "slow frame (55 ms) lines", Logger.Entries.Count - before);
+
+            UpdateTreeDiagnostics.BeginFrame(root);
+            UpdateTreeDiagnostics.EnterNode(circle);
+            UpdateTreeDiagnostics.ExitNode();
+            UpdateTreeDiagnostics.EndFrame();
+            before = Logger.Entries.Count;
+            UpdateTreeDiagnostics.ReportFrame(Stopwatch.Frequency / 1000);
+            Print("F7", "fast frame (1 ms) lines", Logger.Entries.Count - before);
+
+            start = Stopwatch.GetTimestamp();
+            UpdateTreeDiagnostics.BeginMaskingFrame(root);
+            UpdateTreeDiagnostics.EnterMaskingNode(circle);
+            Thread.Sleep(32);
+            UpdateTreeDiagnostics.ExitMaskingNode();
+            UpdateTreeDiagnostics.EndMaskingFrame();
+            before = Logger.Entries.Count;
+            UpdateTreeDiagnostics.ReportMaskingFrame(Stopwatch.GetTimestamp() - start);
+            Print("F7", "slow masking frame (32 ms) lines", Logger.Entries.Count - before);
+        }
+
+        private class KeyInput : IInput
+        {
+        }
+
+        private static void inputLatency()
+        {
+            long ms = Stopwatch.Frequency / 1000;
+            long t = Stopwatch.GetTimestamp();
+            var first = new KeyInput();
+            var second = new KeyInput();
+            var drawNode = new DrawNode(null);
+
+            InputLatencyTelemetry.BeginCapture();
+            InputLatencyTelemetry.RecordEnqueued(first, t);
+            InputLatencyTelemetry.RecordEnqueued(second, t + 1 * ms);
+            InputLatencyTelemetry.RecordCollected(first, t + 2 * ms);
+            InputLatencyTelemetry.RecordCollected(second, t + 4 * ms);
+            InputLatencyTelemetry.RecordApplied(first, t + 5 * ms);
+            InputLatencyTelemetry.RecordApplied(second, t + 6 * ms);
+            InputLatencyTelemetry.RecordDrawNodePublished(drawNode, t + 9 * ms);
+            InputLatencyTelemetry.RecordSwapCompleted(drawNode, t + 15 * ms);
+            var snapshot = InputLatencyTelemetry.ReadAndReset();
+            Print("F8", "collected/applied/swapped", $"{snapshot.CollectedEvents}/{snapshot.AppliedEvents}/{snapshot.SwappedInputFrames}");
+            Print("F8", "max ms enqueue>collect, collect>apply, enqueue>apply, apply>publish, publish>swap, enqueue>swap",
+                $"{snapshot.EnqueueToCollectMaxMs:0.##}, {snapshot.CollectToApplyMaxMs:0.##}, {snapshot.EnqueueToApplyMaxMs:0.##}, {snapshot.ApplyToPublishMaxMs:0.##}, {snapshot.PublishToSwapMaxMs:0.##}, {snapshot.EnqueueToSwapMaxMs:0.##}");
+
+            var dropped = new KeyInput();
+            InputLatencyTelemetry.RecordEnqueued(dropped, t + 20 * ms);
+            InputLatencyTelemetry.RecordDiscarded(dropped);
+            InputLatencyTelemetry.RecordApplied(dropped, t + 21 * ms);
+            Print("F8", "discarded input, then applied: applied", InputLatencyTelemetry.ReadAndReset().AppliedEvents);
+            InputLatencyTelemetry.EndCapture();
+        }
+
+        private sealed class StutterListener : EventListener
+        {
+            public readonly List<string> Events = new List<string>();
+
+            protected override void OnEventSourceCreated(EventSource eventSource)
+            {
+                if (eventSource.Name == StutterTraceEventSource.PROVIDER_NAME)
+                    EnableEvents(eventSource, EventLevel.Informational);
+            }
+
+            protected override void OnEventWritten(EventWrittenEventArgs eventData)
+            {
+                lock (Events)
+                    Events.Add($"{eventData.EventName}({eventData.Payload?[0]})");
+            }
+        }
+
+        private static void stutterTrace()
+        {
+            using var listener = new StutterListener();
+            var log = StutterTraceEventSource.Log;
+            log.Frame("Draw", 42, 1000, 1200, 1900, 2000);
+            log.Marker("beatmap-load", "song select", Stopwatch.GetTimestamp());
+            log.Phase("gameplay", 7, true, Stopwatch.GetTimestamp());
+            log.DrawCounters(42, 3, 1, 180, 950);
+            using (log.Measure("decode-track", 4096))
+                Thread.Sleep(3);
+            lock (listener.Events)
+                Print("F9", "events received", string.Join(", ", listener.Events));
+        }
+
+        private static void trackPreparation()
+        {
+            var order = new List<string>();
+            var first = BassTrackPreparation.Run(() =>
+            {
+                Thread.Sleep(150);
+                lock (order) order.Add("prepare track 1");
+            });
+            var second = BassTrackPreparation.Run(() =>
+            {
+                lock (order) order.Add("prepare track 2");
+            });
+            Thread.Sleep(30);
+            bool changed = BassTrackPreparation.ChangeDevice(() =>
+            {
+                lock (order) order.Add("change device");
+                return true;
+            });
+            Task.WaitAll(first, second);
+            Print("F10", "ChangeDevice returned", changed);
+            Print("F10", "order", string.Join(" -> ", order));
+        }
+
+        private static void performanceSwitches()
+        {
+            Print("F11", "GraphicsPerformanceSettings.AtlasRegionReuse (DRARAZO_ATLAS_REGION_ALLOCATOR=1)", GraphicsPerformanceSettings.AtlasRegionReuse);
+            Print("F11", "GraphicsPerformanceSettings.CacheStaticChildLifetimes", GraphicsPerformanceSettings.CacheStaticChildLifetimes);
+            Print("F11", "DeferredRendererPerformanceSettings.MidFrameFlush (DRARAZO_DEFERRED_MIDFRAME_FLUSH=1)", DeferredRendererPerformanceSettings.MidFrameFlush);
+            Print("F11", "DeferredRendererPerformanceSettings.MidFrameFlushPercent (DRARAZO_DEFERRED_MIDFRAME_FLUSH_PERCENT=55)", DeferredRendererPerformanceSettings.MidFrameFlushPercent);
+            Print("F11", "DeferredRendererPerformanceSettings.DirectVertexBufferWrites", DeferredRendererPerformanceSettings.DirectVertexBufferWrites);
+            Print("F11", "VeldridRendererPerformanceSettings.CachePipelineLookups", VeldridRendererPerformanceSettings.CachePipelineLookups);
+        }
+
+        private static void readbackSwizzle()
+        {
+            foreach (var format in new[] { PixelFormat.B8_G8_R8_A8_UNorm, PixelFormat.B8_G8_R8_A8_UNorm_SRgb, PixelFormat.R8_G8_B8_A8_UNorm, PixelFormat.R8_G8_B8_A8_UNorm_SRgb })
+                Print("F12", $"RequiresBgraToRgbaSwizzle({format})", VeldridReadbackFormat.RequiresBgraToRgbaSwizzle(format));
+
+            try
+            {
+                VeldridReadbackFormat.RequiresBgraToRgbaSwizzle(PixelFormat.R16_G16_B16_A16_Float);
+            }
+            catch (NotSupportedException e)
+            {
+                Print("F12", "RequiresBgraToRgbaSwizzle(R16_G16_B16_A16_Float)", e.Message);
+            }
+        }
+
+        private static void deviceLossFallback()
+        {
+            var wrapped = new InvalidOperationException("submit failed", new AggregateException(new TimeoutException(), new GraphicsDeviceLostException()));
+            Print("F13", "ShouldFallback(Vulkan, wrapped device loss)", VulkanDeviceLossRecovery.ShouldFallback(RendererType.Vulkan, wrapped));
+            Print("F13", "ShouldFallback(Deferred_Vulkan, timeout)", VulkanDeviceLossRecovery.ShouldFallback(RendererType.Deferred_Vulkan, new TimeoutException()));
+            Print("F13", "ShouldFallback(OpenGL, device loss)", VulkanDeviceLossRecovery.ShouldFallback(RendererType.OpenGL, new GraphicsDeviceLostException()));
+        }
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in of the framework's container: a drawable that holds children and is their parent.
+using System.Collections.Generic;
+
+namespace osu.Framework.Graphics.Containers
+{
+    public class Container<T> : Drawable
+        where T : Drawable
+    {
+        private readonly List<T> children = new List<T>();
+
+        public IReadOnlyList<T> Children => children;
+
+        public void Add(T drawable)
+        {
+            drawable.Parent = this;
+            children.Add(drawable);
+        }
+    }
+}

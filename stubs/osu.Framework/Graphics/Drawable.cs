@@ -1,0 +1,117 @@
+// Stand-in of the framework's drawable: a named, positioned, coloured rectangle in a parent chain that makes a draw node.
+#nullable enable
+using System;
+using osu.Framework.Graphics.Primitives;
+using osu.Framework.Graphics.Shaders;
+using osu.Framework.Layout;
+using osuTK;
+using osuTK.Graphics;
+
+namespace osu.Framework.Graphics
+{
+    public class Drawable : IDisposable
+    {
+        public string Name { get; set; } = string.Empty;
+
+        public Drawable? Parent { get; internal set; }
+
+        public Vector2 Position { get; set; }
+
+        public Vector2 Size { get; set; }
+
+        public float Alpha { get; set; } = 1;
+
+        public Color4 Colour { get; set; } = Color4.White;
+
+        /// <summary>Position is relative to the parent's top-left corner.</summary>
+        public virtual Quad ScreenSpaceDrawQuad
+        {
+            get
+            {
+                var parent = Parent?.ScreenSpaceDrawQuad;
+                return new Quad((parent?.X ?? 0) + Position.X, (parent?.Y ?? 0) + Position.Y, Size.X, Size.Y);
+            }
+        }
+
+        public virtual bool IsPresent => Alpha > 0;
+
+        public virtual DrawColourInfo DrawColourInfo => new DrawColourInfo(Colour);
+
+        public virtual DrawInfo DrawInfo => new DrawInfo();
+
+        public void Invalidate(Invalidation invalidation, InvalidationSource source)
+        {
+        }
+
+        /// <summary>A drawable that is not present, or has no area, has nothing to draw.</summary>
+        internal virtual DrawNode? GenerateDrawNodeSubtree(ulong frame, int treeIndex, bool forceNewDrawNode)
+        {
+            if (!IsPresent || Size.X <= 0 || Size.Y <= 0)
+                return null;
+
+            var node = new DrawNode(this);
+            node.ApplyState();
+            return node;
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+        }
+
+        protected virtual void Dispose(bool isDisposing)
+        {
+        }
+    }
+
+    [Flags]
+    public enum Invalidation
+    {
+        DrawNode = 1,
+    }
+
+    public readonly struct DrawColourInfo
+    {
+        public readonly Color4 Colour;
+
+        public DrawColourInfo(Color4 colour)
+        {
+            Colour = colour;
+        }
+    }
+
+    public readonly struct DrawInfo
+    {
+    }
+
+    public interface ITexturedShaderDrawable
+    {
+        IShader TextureShader { get; }
+    }
+
+    public interface IBufferedDrawable : ITexturedShaderDrawable
+    {
+        Quad ScreenSpaceDrawQuad { get; }
+
+        Color4 BackgroundColour { get; }
+
+        DrawColourInfo? FrameBufferDrawColour { get; }
+
+        Vector2 FrameBufferScale { get; }
+    }
+}
+
+namespace osu.Framework.Layout
+{
+    public enum InvalidationSource
+    {
+        Self,
+    }
+}
+
+namespace osu.Framework.Graphics.Shaders
+{
+    public interface IShader
+    {
+    }
+}

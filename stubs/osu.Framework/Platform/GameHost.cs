@@ -1,0 +1,7 @@
+// Stand-in of the framework's game host.
+namespace osu.Framework.Platform
+{
+    public class GameHost
+    {
+    }
+}
