@@ -11,6 +11,7 @@ namespace Example
             Part001.SetEnvironment();
 
             Part001.Run();
+            Part002.Run();
             Part003.RunPureJobs();
             Part005.Run();
         }

@@ -19,9 +19,8 @@ internal static class RxCsGain
 	/// </summary>
 	public static float ReferenceCs(float nativeCs, bool hardRock = false)
 	{
-		// Native CS is capped at 5 before the Hard Rock factor, so the HR result is at most 6.5.
 		float cs = Math.Min(nativeCs, (float)REFERENCE_MAX_CS);
-		return hardRock ? Math.Min(cs * HARD_ROCK_CS_RATIO, 10) : cs;
+		return hardRock ? Math.Min(nativeCs * HARD_ROCK_CS_RATIO, 10) : cs;
 	}
 
 	public static double Diameter(float circleSize)
