@@ -1,6 +1,8 @@
 // Part 001: the framework's additions, with the example playing the framework around them.
 using System.Diagnostics;
 using System.Diagnostics.Tracing;
+using ManagedBass;
+using osu.Framework.Allocation;
 using osu.Framework.Audio.Track;
 using osu.Framework.Configuration;
 using osu.Framework.Graphics;
@@ -10,15 +12,20 @@ using osu.Framework.Graphics.Primitives;
 using osu.Framework.Graphics.Rendering;
 using osu.Framework.Graphics.Rendering.Deferred;
 using osu.Framework.Graphics.Rendering.Vertices;
+using osu.Framework.Graphics.Shaders;
 using osu.Framework.Graphics.Textures;
 using osu.Framework.Graphics.Veldrid;
+using osu.Framework.Graphics.Visualisation;
 using osu.Framework.Input;
 using osu.Framework.Input.StateChanges;
 using osu.Framework.IO.Stores;
 using osu.Framework.Logging;
+using osu.Framework.Platform;
 using osu.Framework.Statistics;
+using osu.Framework.Threading;
 using osuTK;
 using osuTK.Graphics;
+using SDL;
 using Veldrid;
 using static Example.Program;
 
@@ -52,6 +59,8 @@ namespace Example
             performanceSwitches();
             readbackSwizzle();
             deviceLossFallback();
+            screenshots();
+            sdlAudioOutput();
         }
 
         private static void atlasRegions()
@@ -302,6 +311,72 @@ namespace Example
             Print("F13", "ShouldFallback(Vulkan, wrapped device loss)", VulkanDeviceLossRecovery.ShouldFallback(RendererType.Vulkan, wrapped));
             Print("F13", "ShouldFallback(Deferred_Vulkan, timeout)", VulkanDeviceLossRecovery.ShouldFallback(RendererType.Deferred_Vulkan, new TimeoutException()));
             Print("F13", "ShouldFallback(OpenGL, device loss)", VulkanDeviceLossRecovery.ShouldFallback(RendererType.OpenGL, new GraphicsDeviceLostException()));
+        }
+
+        private class TextureShader : IShader
+        {
+        }
+
+        /// <summary>One frame of the framework's draw thread: the screenshotter's draw node, if any, is drawn.</summary>
+        private static void drawFrame(PersistentScreenshotter screenshotter, VeldridRenderer renderer, ulong frame)
+        {
+            screenshotter.GenerateDrawNodeSubtree(frame, 0, false)?.Draw(renderer);
+        }
+
+        private static void screenshots()
+        {
+            var renderer = new VeldridRenderer();
+            var screen = new Container<Drawable> { Size = new Vector2(640, 480) };
+            var target = new Drawable { Name = "red box", Position = new Vector2(12, 7), Size = new Vector2(4, 2), Colour = new Color4(1, 0, 0, 1) };
+            screen.Add(target);
+            var screenshotter = new PersistentScreenshotter(target, new TextureShader());
+            screen.Add(screenshotter);
+            DependencyInjector.Inject(screenshotter, new GameHost(), renderer);
+
+            var imageTask = screenshotter.CaptureAsync();
+            drawFrame(screenshotter, renderer, 1);
+            using (var image = imageTask.Result)
+                Print("F14", "CaptureAsync of a 4x2 red target", $"{image.Width}x{image.Height}, pixel (0,0) = {image[0, 0]}, pixel (3,1) = {image[3, 1]}");
+
+            var bufferTask = screenshotter.CaptureToBufferAsync(32);
+            drawFrame(screenshotter, renderer, 2);
+            var (buffer, byteCount) = bufferTask.Result;
+            Print("F14", "CaptureToBufferAsync", $"{byteCount} bytes: {Convert.ToHexString(buffer, 0, byteCount)}");
+
+            using var request = new PersistentScreenshotter.BufferedCaptureRequest { Buffer = new byte[32], ByteCount = 32 };
+            var submitTask = screenshotter.SubmitCaptureToBufferAsync(request);
+            drawFrame(screenshotter, renderer, 3);
+            var (completed, completedCount) = screenshotter.CompleteCaptureToBufferAsync(submitTask.Result).Result;
+            Print("F14", "SubmitCaptureToBufferAsync + CompleteCaptureToBufferAsync", $"{completedCount} bytes into the request's buffer: {Convert.ToHexString(completed, 0, completedCount)}, same buffer: {ReferenceEquals(completed, request.Buffer)}");
+
+            target.Alpha = 0;
+            imageTask = screenshotter.CaptureAsync();
+            bufferTask = screenshotter.CaptureToBufferAsync(32);
+            drawFrame(screenshotter, renderer, 4);
+            Print("F14", "capture of a target with nothing to draw", $"image {(imageTask.Result == null ? "none" : "present")}, buffer {bufferTask.Result.ByteCount} bytes");
+        }
+
+        private static unsafe void sdlAudioOutput()
+        {
+            // 64 frames of a 440 Hz tone as 32-bit float stereo PCM, 8 bytes a frame: 512 bytes.
+            var samples = new float[128];
+            for (int i = 0; i < samples.Length; i++)
+                samples[i] = MathF.Sin(i / 2 * MathF.Tau * 440 / 44100);
+            byte[] pcm = new byte[samples.Length * sizeof(float)];
+            Buffer.BlockCopy(samples, 0, pcm, 0, pcm.Length);
+
+            var output = new LinuxSdlAudioOutput(Bass.CreatePcmChannel(pcm));
+            Print("F15", "SDL audio initialised by the output", SDL3.SDL_WasInit(SDL_InitFlags.SDL_INIT_AUDIO) != 0);
+            byte[] pulled = SDL3.PullDefaultPlayback(256);
+            Print("F15", "device pulls 256 bytes, equal to the channel's first 256", pulled.AsSpan().SequenceEqual(pcm.AsSpan(0, 256)));
+            pulled = SDL3.PullDefaultPlayback(512);
+            Print("F15", "device pulls 512 more: the channel's last 256, then silence", pulled.AsSpan(0, 256).SequenceEqual(pcm.AsSpan(256)) && pulled.AsSpan(256).IndexOfAnyExcept((byte)0) < 0);
+            pulled = SDL3.PullDefaultPlayback(10);
+            Print("F15", "device pulls 10 bytes: pulled, and left queued of the whole frames put", $"{pulled.Length}, {SDL3.DefaultPlaybackQueuedBytes} (16 put)");
+            output.Suspend();
+            Print("F15", "after Suspend the device pulls", $"{SDL3.PullDefaultPlayback(64).Length} bytes");
+            output.Dispose();
+            Print("F15", "after Dispose SDL audio is initialised", SDL3.SDL_WasInit(SDL_InitFlags.SDL_INIT_AUDIO) != 0);
         }
     }
 }
