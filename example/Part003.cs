@@ -1,4 +1,20 @@
 // Part 003: the hooks that the patched game calls, played by the example as the game.
+using osu.Framework.Graphics;
+using osu.Framework.Graphics.Containers;
+using osu.Framework.Platform;
+using osu.Game;
+using osu.Game.Beatmaps;
+using osu.Game.Graphics;
+using osu.Game.Online.API.Requests;
+using osu.Game.Online.API.Requests.Responses;
+using osu.Game.Overlays;
+using osu.Game.Overlays.Dashboard;
+using osu.Game.Overlays.Toolbar;
+using osu.Game.Rulesets.Mods;
+using osu.Game.Scoring;
+using osu.Game.Screens.Play;
+using osu.Game.Screens.Select.Leaderboards;
+using osuTK;
 using Selterel.LazerPatch;
 using static Example.Program;
 
@@ -33,6 +49,123 @@ namespace Example
             Print("P12", "IsSongSelectTypeName(null)", LivePpCounterPatch.IsSongSelectTypeName(null));
             Print("P12", "BuildStatusLookupUrl(129891, hash)", LivePpCounterPatch.BuildStatusLookupUrl(129891, "aa11"));
             Print("P12", "BuildStatusLookupUrl(0, hash with space)", LivePpCounterPatch.BuildStatusLookupUrl(0, "a b"));
+        }
+
+        public static void RunHooks()
+        {
+            Console.WriteLine("== Part 003: hooks on the game's objects ==");
+
+            foreach (int mode in new[] { 4, 5, 2 })
+            {
+                var host = new GameHost(mode);
+                FrameSyncPatch.Apply(host);
+                Print("P1", $"Apply(host with frame sync mode {mode}): draw Hz, update Hz, unlimited", $"{host.MaximumDrawHz}, {host.MaximumUpdateHz}, {host.AllowBenchmarkUnlimitedFrames}");
+            }
+
+            FrameSyncPatch.Apply(new object());
+            Print("P1", "Apply(object without a frame sync mode)", "left alone");
+
+            foreach (var window in new[] { new Vector2(1024, 768), new Vector2(2560, 1080) })
+            {
+                var game = new OsuGame { Size = window, ScalingContainerTargetDrawSize = new Vector2(1920, 1080) };
+                var playfield = new Container<Drawable> { ChildSize = new Vector2(768, 384) };
+                game.Add(playfield);
+                Print("P2", $"GetAdjustedPlayfieldWidth(768 wide, window {window.X}x{window.Y}, target 1920x1080)", GameplayScalePatch.GetAdjustedPlayfieldWidth(playfield));
+            }
+
+            Print("P2", "GetAdjustedPlayfieldWidth(768 wide, outside the game)", GameplayScalePatch.GetAdjustedPlayfieldWidth(new Container<Drawable> { ChildSize = new Vector2(768, 384) }));
+
+            var beatmap = new BeatmapInfo { MD5Hash = "5f2d3c1e9a", Hash = "sha-of-file" };
+            foreach (var mods in new[] { new[] { new Mod("AP", ModType.Automation), new Mod("RX", ModType.Automation) }, new[] { new Mod("AP", ModType.Automation) }, new[] { new Mod("HD", ModType.DifficultyIncrease) } })
+            {
+                var request = new GetScoresRequest();
+                LeaderboardFamilyPatch.ApplyToRequest(request, new BeatmapLeaderboard(beatmap, mods));
+                Print("P3", $"ApplyToRequest(mods {string.Join("+", mods.Select(m => m.Acronym))})", string.Join("&", request.Parameters.Select(p => $"{p.Key}={p.Value}")));
+            }
+
+            var noHash = new GetScoresRequest();
+            LeaderboardFamilyPatch.ApplyToRequest(noHash, new BeatmapLeaderboard(new BeatmapInfo()));
+            Print("P3", "ApplyToRequest(no mods, no hash)", string.Join("&", noHash.Parameters.Select(p => $"{p.Key}={p.Value}")));
+            Print("P3", "FamilyFor(object without mods)", LeaderboardFamilyPatch.FamilyFor(new object()));
+
+            var score = new Score { OnlineID = 9001 };
+            score.ReplayFrames.Add(new ReplayFrame(0, 256, 192, 0));
+            score.ReplayFrames.Add(new ReplayFrame(16.5, 260, 190, 1));
+            var player = new SubmittingPlayer(new GameplayState(new Beatmap { BeatmapInfo = beatmap }), 77);
+            ReplaySubmissionPatch.Capture(player, score, score.OnlineID);
+            Print("P4", "Capture then Attach({\"passed\":true})", ReplaySubmissionPatch.Attach("{\"passed\":true}", score.OnlineID));
+            Print("P4", "Attach again (once only)", ReplaySubmissionPatch.Attach("{\"passed\":true}", score.OnlineID));
+            ReplaySubmissionPatch.RetryScoreSubmission(player, score).Wait();
+            Print("P4", "RetryScoreSubmission(player with a token), scores submitted", player.Submitted.Count);
+            var tokenless = new SubmittingPlayer(new GameplayState(new Beatmap()), null);
+            ReplaySubmissionPatch.RetryScoreSubmission(tokenless, score).Wait();
+            Print("P4", "RetryScoreSubmission(player without a token), scores submitted", tokenless.Submitted.Count);
+
+            Print("P6", "TryOpenWebOverlay(RankingsOverlay)", $"{WebOverlayRedirect.TryOpenWebOverlay(new RankingsOverlay())}, web view shows {SelterelNativeOverlay.CurrentPage}");
+            WebOverlayRedirect.TryOpenWebOverlay(new UserProfileOverlay(new APIUser { Id = 0, Username = "night owl" }));
+            Print("P6", "TryOpenWebOverlay(UserProfileOverlay, user without id)", SelterelNativeOverlay.CurrentPage);
+            WebOverlayRedirect.TryOpenWebOverlay(new UserProfileOverlay(null, new GetUserRequest("1234")));
+            Print("P6", "TryOpenWebOverlay(UserProfileOverlay, lookup 1234)", SelterelNativeOverlay.CurrentPage);
+            Print("P6", "TryOpenWebOverlay(unknown overlay)", $"{WebOverlayRedirect.TryOpenWebOverlay(new object())}, web view still shows {SelterelNativeOverlay.CurrentPage}");
+
+            var login = new LoginOverlay();
+            var osuGame = new OsuGame();
+            var userButton = new ToolbarUserButton(new APIUser { Id = 4242, Username = "drarazo" }, login);
+            ToolbarPatch.ConfigureUserButton(userButton);
+            Print("P5", "ConfigureUserButton(user 4242): web view user", SelterelNativeOverlay.CurrentUserId);
+            ToolbarPatch.ConfigureUserButtonWithGame(userButton, osuGame);
+            userButton.Action!();
+            Print("P5", "click on the user button: profiles opened", string.Join(", ", osuGame.ShownUsers.Select(u => u.Username)));
+            var guestButton = new ToolbarUserButton(new APIUser { Id = 1, Username = "Guest" }, login);
+            ToolbarPatch.ConfigureUserButtonWithGame(guestButton, osuGame);
+            guestButton.Action!();
+            Print("P5", "click as a guest: login shown, profiles opened", $"{login.IsVisible}, {osuGame.ShownUsers.Count}");
+            var quests = new ToolbarSupporterQuestsButton { Size = new Vector2(40, 40), AutoSizeAxes = Axes.X };
+            ToolbarPatch.ConfigureButton(quests);
+            Print("P5", "ConfigureButton(supporter quests): alpha, width, auto size, remove, lifetime end", $"{quests.Alpha}, {quests.Width}, {quests.AutoSizeAxes}, {quests.RemoveWhenNotAlive}, {quests.LifetimeEnd}");
+            var otherButton = new Container<Drawable> { Size = new Vector2(40, 40) };
+            ToolbarPatch.ConfigureButton(otherButton);
+            Print("P5", "ConfigureButton(another button): alpha, width", $"{otherButton.Alpha}, {otherButton.Width}");
+
+            var colours = new OsuColour();
+            LivePpCounterPatch.ApplyOsuTheme(colours);
+            Print("P7", "ApplyOsuTheme: Pink, PinkDark, Blue, GreySeaFoam", $"{colours.Pink}, {colours.PinkDark}, {colours.Blue}, {colours.GreySeaFoam}");
+            Print("P7", "ResolveOsuThemeColor(GreyCyanLighter)", LivePpCounterPatch.ResolveOsuThemeColor("GreyCyanLighter"));
+            Print("P7", "GetOsuThemeHue()", LivePpCounterPatch.GetOsuThemeHue());
+            LivePpCounterPatch.ApplyOsuTheme(new object());
+            Print("P7", "ApplyOsuTheme(object without colours)", "left alone");
+
+            var panel = new OnlineUserGridPanel { Anchor = Anchor.CentreLeft, Origin = Anchor.CentreLeft, RelativePositionAxes = Axes.Both, X = 0.5f, Y = 0.25f };
+            LivePpCounterPatch.FixOnlineUserPanel(panel);
+            Print("P8", "FixOnlineUserPanel: anchor, origin, relative axes, position, left margin", $"{panel.Anchor}, {panel.Origin}, {panel.RelativePositionAxes}, {panel.Position}, {panel.Margin.Left}");
+            var notPanel = new Drawable { Anchor = Anchor.CentreLeft, X = 3 };
+            LivePpCounterPatch.FixOnlineUserPanel(notPanel);
+            Print("P8", "FixOnlineUserPanel(another drawable): anchor, x", $"{notPanel.Anchor}, {notPanel.X}");
+            var api = new APIAccess();
+            api.LocalUser.Value = new APIUser { Id = 4242 };
+            var presences = new Dictionary<int, UserPresence> { [7] = new UserPresence(), [19] = new UserPresence() };
+            var list = new RealtimeOnlineUserList(new MetadataClient(api), presences);
+            LivePpCounterPatch.RefreshRealtimeUserList(list);
+            presences[23] = new UserPresence();
+            LivePpCounterPatch.RefreshRealtimeUserList(list);
+            Print("P8", "RefreshRealtimeUserList twice (23 came online between): users shown", string.Join(", ", list.Users));
+
+            var difficultyAdjust = new ModDifficultyAdjust();
+            foreach (var mod in new Mod[] { new Mod("HD", ModType.DifficultyIncrease), new Mod("AT", ModType.Automation), new Mod("WU", ModType.Fun), new Mod("BR", ModType.Fun), difficultyAdjust })
+                Print("P9", $"IsRankedMod({mod.Acronym}, {mod.Type})", LivePpCounterPatch.IsRankedMod(mod));
+            Print("P9", "HasUnrankedMods(HD, AT)", LivePpCounterPatch.HasUnrankedMods(new[] { new Mod("HD", ModType.DifficultyIncrease), new Mod("AT", ModType.Automation) }));
+            difficultyAdjust.ApproachRate.Value = 9.5f;
+            Print("P9", "DA with AR 9.5: HasRankedDifficultyAdjust, HasDisallowedDifficultyAdjust", $"{LivePpCounterPatch.HasRankedDifficultyAdjust(new[] { difficultyAdjust })}, {LivePpCounterPatch.HasDisallowedDifficultyAdjust(new[] { difficultyAdjust })}");
+            difficultyAdjust.CircleSize.Value = 3;
+            Print("P9", "DA with CS 3 too: HasDisallowedDifficultyAdjust, IsRankedMod", $"{LivePpCounterPatch.HasDisallowedDifficultyAdjust(new[] { difficultyAdjust })}, {LivePpCounterPatch.IsRankedMod(difficultyAdjust)}");
+            Print("P9", "ResolveSpeedRate(DT, 1.2)", LivePpCounterPatch.ResolveSpeedRate(64, 1.2));
+            Print("P9", "ResolveSpeedRate(DT, 0.8)", LivePpCounterPatch.ResolveSpeedRate(64, 0.8));
+            Print("P9", "ResolveSpeedRate(HT, none)", LivePpCounterPatch.ResolveSpeedRate(256, null));
+            var filtered = LivePpCounterPatch.FilterAutomationMods(new Mod[] { new Mod("HD", ModType.DifficultyIncrease), new Mod("RX", ModType.Automation), new ModDoubleTime(), new Mod("AP", ModType.Automation) });
+            Print("P9", "FilterAutomationMods(HD, RX, DT, AP)", $"{filtered.GetType().Name} {string.Join(", ", filtered.Cast<Mod>())}");
+            var relax = new Mod("RX", ModType.Automation);
+            var allowFailure = LivePpCounterPatch.GetRelaxAllowFailure(relax);
+            Print("P9", "GetRelaxAllowFailure(RX): type, value, same on the second call", $"{allowFailure.GetType().Name}, {allowFailure}, {ReferenceEquals(allowFailure, LivePpCounterPatch.GetRelaxAllowFailure(relax))}");
         }
     }
 }

@@ -13,6 +13,7 @@ namespace Example
             Part001.Run();
             Part002.Run();
             Part003.RunPureJobs();
+            Part003.RunHooks();
             Part005.Run();
         }
 

@@ -17,7 +17,41 @@ namespace osu.Framework.Graphics
 
         public Vector2 Position { get; set; }
 
+        public float X
+        {
+            get => Position.X;
+            set => Position = new Vector2(value, Position.Y);
+        }
+
+        public float Y
+        {
+            get => Position.Y;
+            set => Position = new Vector2(Position.X, value);
+        }
+
         public Vector2 Size { get; set; }
+
+        public float Width
+        {
+            get => Size.X;
+            set => Size = new Vector2(value, Size.Y);
+        }
+
+        public float DrawWidth => Size.X;
+
+        public float DrawHeight => Size.Y;
+
+        public Anchor Anchor { get; set; }
+
+        public Anchor Origin { get; set; }
+
+        public Axes RelativePositionAxes { get; set; }
+
+        public MarginPadding Margin { get; set; }
+
+        public double LifetimeEnd { get; set; } = double.MaxValue;
+
+        public bool RemoveWhenNotAlive { get; set; }
 
         public float Alpha { get; set; } = 1;
 
@@ -62,6 +96,26 @@ namespace osu.Framework.Graphics
         protected virtual void Dispose(bool isDisposing)
         {
         }
+    }
+
+    public enum Anchor
+    {
+        TopLeft,
+        CentreLeft = 10,
+    }
+
+    [Flags]
+    public enum Axes
+    {
+        None = 0,
+        X = 1,
+        Y = 2,
+        Both = X | Y,
+    }
+
+    public struct MarginPadding
+    {
+        public float Left { get; set; }
     }
 
     [Flags]

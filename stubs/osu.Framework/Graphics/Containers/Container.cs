@@ -1,5 +1,6 @@
 // Stand-in of the framework's container: a drawable that holds children and is their parent.
 using System.Collections.Generic;
+using osuTK;
 
 namespace osu.Framework.Graphics.Containers
 {
@@ -9,6 +10,10 @@ namespace osu.Framework.Graphics.Containers
         private readonly List<T> children = new List<T>();
 
         public IReadOnlyList<T> Children => children;
+
+        public Vector2 ChildSize { get; set; }
+
+        public Axes AutoSizeAxes { get; set; }
 
         public void Add(T drawable)
         {
