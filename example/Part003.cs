@@ -10,9 +10,11 @@ using osu.Game.Online.API.Requests.Responses;
 using osu.Game.Overlays;
 using osu.Game.Overlays.Dashboard;
 using osu.Game.Overlays.Toolbar;
+using osu.Game.Rulesets.Difficulty;
 using osu.Game.Rulesets.Mods;
 using osu.Game.Scoring;
 using osu.Game.Screens.Play;
+using osu.Game.Screens.Select;
 using osu.Game.Screens.Select.Leaderboards;
 using osuTK;
 using Selterel.LazerPatch;
@@ -41,13 +43,13 @@ namespace Example
             Print("P12", "SelectBeatmapChecksum(online, md5, hash)", LivePpCounterPatch.SelectBeatmapChecksum("aa11", "bb22", "cc33"));
             Print("P12", "SelectBeatmapChecksum(blank, md5, hash)", LivePpCounterPatch.SelectBeatmapChecksum(" ", "bb22", "cc33"));
             Print("P12", "SelectBeatmapChecksum(all missing)", $"'{LivePpCounterPatch.SelectBeatmapChecksum(null, null, null)}'");
-            Print("P12", "IsPlausibleOnlineBeatmapId(129891)", LivePpCounterPatch.IsPlausibleOnlineBeatmapId(129891));
+            Print("P12", "IsPlausibleOnlineBeatmapId(4001)", LivePpCounterPatch.IsPlausibleOnlineBeatmapId(4001));
             Print("P12", "IsPlausibleOnlineBeatmapId(12000000)", LivePpCounterPatch.IsPlausibleOnlineBeatmapId(12_000_000));
             Print("P12", "IsPlausibleOnlineBeatmapId(0)", LivePpCounterPatch.IsPlausibleOnlineBeatmapId(0));
             Print("P12", "IsSongSelectTypeName(osu.Game.Screens.Select.SoloSongSelect)", LivePpCounterPatch.IsSongSelectTypeName("osu.Game.Screens.Select.SoloSongSelect"));
             Print("P12", "IsSongSelectTypeName(osu.Game.Screens.Play.Player)", LivePpCounterPatch.IsSongSelectTypeName("osu.Game.Screens.Play.Player"));
             Print("P12", "IsSongSelectTypeName(null)", LivePpCounterPatch.IsSongSelectTypeName(null));
-            Print("P12", "BuildStatusLookupUrl(129891, hash)", LivePpCounterPatch.BuildStatusLookupUrl(129891, "aa11"));
+            Print("P12", "BuildStatusLookupUrl(4001, hash)", LivePpCounterPatch.BuildStatusLookupUrl(4001, "aa11"));
             Print("P12", "BuildStatusLookupUrl(0, hash with space)", LivePpCounterPatch.BuildStatusLookupUrl(0, "a b"));
         }
 
@@ -166,6 +168,81 @@ namespace Example
             var relax = new Mod("RX", ModType.Automation);
             var allowFailure = LivePpCounterPatch.GetRelaxAllowFailure(relax);
             Print("P9", "GetRelaxAllowFailure(RX): type, value, same on the second call", $"{allowFailure.GetType().Name}, {allowFailure}, {ReferenceEquals(allowFailure, LivePpCounterPatch.GetRelaxAllowFailure(relax))}");
+        }
+
+        /// <summary>Asks again every 50 ms, for up to 5 seconds, until the answer is done.</summary>
+        private static string waitFor(Func<string> read, Func<string, bool> done)
+        {
+            string value = read();
+            for (int i = 0; i < 100 && !done(value); i++)
+            {
+                Thread.Sleep(50);
+                value = read();
+            }
+
+            return value;
+        }
+
+        public static void RunServerJobs()
+        {
+            Console.WriteLine("== Part 003: hooks against the game's server (stand-in) ==");
+            using var server = new GameServer.ApiServer(new[] { new GameServer.Beatmap(4001, 901, "c0ffee01", "ranked", 250), new GameServer.Beatmap(4002, 902, "c0ffee02", "loved", 180) });
+            Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
+            Print("P10", "ApiRoot (GAME_SERVER_URL)", WebOverlayRedirect.ApiRoot);
+
+            var held = new BeatmapInfo { DifficultyName = "Insane", OnlineID = 4001, MaxCombo = 700, MD5Hash = "c0ffee01", Metadata = { Author = { Username = "lamplighter" } }, BeatmapSet = { OnlineID = 901 } };
+            var byChecksum = new BeatmapInfo { DifficultyName = "Hard", MaxCombo = 400, MD5Hash = "c0ffee02", Metadata = { Author = { Username = "tidewalker" } } };
+            var unknown = new BeatmapInfo { DifficultyName = "Normal", MD5Hash = "0badc0de", Metadata = { Author = { Username = "nobody" } } };
+
+            var score = new ScoreInfo
+            {
+                Accuracy = 0.9876,
+                MaxCombo = 512,
+                BeatmapInfo = held,
+                BeatmapHash = held.MD5Hash,
+                Mods = new[] { new Mod("HD", ModType.DifficultyIncrease) },
+                Statistics = { [HitResult.Great] = 480, [HitResult.Ok] = 12, [HitResult.Meh] = 2, [HitResult.Miss] = 1 },
+            };
+            var local = new PerformanceAttributes { Total = 201.5 };
+            var difficulty = new DifficultyAttributes();
+            Print("P10", "AdjustPerformance(first frame of a play on a held map)", LivePpCounterPatch.AdjustPerformance(local, difficulty, score));
+            Print("P10", "AdjustPerformance(same score state, once the server answered)",
+                waitFor(() => LivePpCounterPatch.AdjustPerformance(local, difficulty, score).ToString(), v => v != "201.5"));
+            score.Mods = new[] { new Mod("HD", ModType.DifficultyIncrease), new Mod("AT", ModType.Automation) };
+            Print("P10", "AdjustPerformance(a play with an unranked mod)", LivePpCounterPatch.AdjustPerformance(local, difficulty, score));
+
+            var songSelect = new SoloSongSelect();
+            foreach (var (what, beatmap) in new[] { ("held map, DT", held), ("map with no id, found by checksum", byChecksum), ("map the server does not know", unknown) })
+            {
+                var panel = new BeatmapPanel(beatmap, new ModDoubleTime());
+                songSelect.Add(panel);
+                LivePpCounterPatch.UpdatePanelBeatmapPp(panel);
+                Print("P11", $"UpdatePanelBeatmapPp({what}), first", string.Join(" / ", panel.RowTexts));
+                string line = waitFor(() =>
+                {
+                    LivePpCounterPatch.UpdatePanelBeatmapPp(panel);
+                    return string.Join(" / ", panel.RowTexts);
+                }, v => !v.Contains("calculating"));
+                Print("P11", $"UpdatePanelBeatmapPp({what}), answered", $"{panel.DifficultyText}: {line}");
+                Print("P11", $"UpdatePanelBeatmapPp({what}), author line", waitFor(() =>
+                {
+                    LivePpCounterPatch.UpdatePanelBeatmapPp(panel);
+                    return panel.AuthorText;
+                }, v => beatmap.OnlineID == 0 || v.Contains('·')));
+            }
+
+            var display = new SelectedBeatmapDisplay(new Beatmap { BeatmapInfo = held }, new ModHalfTime());
+            songSelect.Add(display);
+            LivePpCounterPatch.UpdateSongSelectPp(display);
+            string cacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galvero", "Cache", "select-pp.json");
+            string cached = waitFor(() => File.Exists(cacheFile) ? File.ReadAllText(cacheFile) : "", v => v.Contains("|256|0.7500|"));
+            Print("P11", "UpdateSongSelectPp(HT): display text", display.DifficultyText);
+            Print("P11", "UpdateSongSelectPp(HT): select-pp.json", cached);
+
+            Print("P12", "BuildBeatmapWebsiteUrl(held map)", LivePpCounterPatch.BuildBeatmapWebsiteUrl(held));
+            Print("P12", "BuildBeatmapWebsiteUrl(map with no id, found by checksum)", LivePpCounterPatch.BuildBeatmapWebsiteUrl(byChecksum));
+            Print("P12", "BuildBeatmapWebsiteUrl(map the server does not know)", LivePpCounterPatch.BuildBeatmapWebsiteUrl(unknown));
+            Print("P10-P12", "requests the server answered", server.Requests.Count);
         }
     }
 }

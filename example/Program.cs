@@ -14,6 +14,7 @@ namespace Example
             Part002.Run();
             Part003.RunPureJobs();
             Part003.RunHooks();
+            Part003.RunServerJobs();
             Part005.Run();
         }
 

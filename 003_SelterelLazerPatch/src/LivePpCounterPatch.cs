@@ -500,7 +500,7 @@ public static class LivePpCounterPatch
 
             var (rate, _) = ExtractSpeedRate(modsEnum, mods);
             var difficultyAdjustPenalty = HasRankedDifficultyAdjust(modsEnum);
-            var key = $"select|{hash}|{beatmapId}|{rulesetId}|{mods}|{rate:F4}|{difficultyAdjustPenalty}";
+            var key = $"select|{hash}|{beatmapId}|{rulesetId}|{mods}|{rate.ToString("F4", CultureInfo.InvariantCulture)}|{difficultyAdjustPenalty}";
             latestSelectKey = key;
             // Any cached entry, including the unavailable marker, ends the work here. Only the
             // difficulty name is written back, because the PP line is shown on the panel text.
