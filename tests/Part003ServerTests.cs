@@ -89,6 +89,8 @@ namespace Tests
         {
             var local = new PerformanceAttributes { Total = 80 };
             var missing = map(6100, "aa99");
+            // past the live counter's 100 ms request throttle
+            Thread.Sleep(150);
             LivePpCounterPatch.AdjustPerformance(local, new DifficultyAttributes(), score(missing, 50));
             waitFor(() => server.Requests.Count(r => r.StartsWith("/beatmap/6100/pp")).ToString(), v => v == "1");
             Thread.Sleep(300);
@@ -134,7 +136,8 @@ namespace Tests
             }, v => v.Contains('·')));
 
             string cacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galvero", "Cache", "select-pp.json");
-            Assert.Contains($"\"select|aa02|6002|0|0|1.0000|False\":\"{line}\"", File.ReadAllText(cacheFile));
+            string entry = $"\"select|aa02|6002|0|0|1.0000|False\":\"{line}\"";
+            Assert.Contains(entry, waitFor(() => File.Exists(cacheFile) ? File.ReadAllText(cacheFile) : "", v => v.Contains(entry)));
 
             // the same panel outside song select is left alone
             var outside = new BeatmapPanel(map(6002, "aa02"));
