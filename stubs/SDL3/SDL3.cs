@@ -7,7 +7,6 @@ namespace SDL
 {
     public struct SDL_AudioStream
     {
-        internal int Id;
     }
 
     public enum SDL_AudioFormat
@@ -24,9 +23,6 @@ namespace SDL
 
     public enum SDL_ThreadPriority
     {
-        SDL_THREAD_PRIORITY_LOW,
-        SDL_THREAD_PRIORITY_NORMAL,
-        SDL_THREAD_PRIORITY_HIGH,
         SDL_THREAD_PRIORITY_TIME_CRITICAL,
     }
 

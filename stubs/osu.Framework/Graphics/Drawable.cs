@@ -9,7 +9,7 @@ using osuTK.Graphics;
 
 namespace osu.Framework.Graphics
 {
-    public class Drawable : IDisposable
+    public class Drawable
     {
         public string Name { get; set; } = string.Empty;
 
@@ -86,11 +86,6 @@ namespace osu.Framework.Graphics
             var node = new DrawNode(this);
             node.ApplyState();
             return node;
-        }
-
-        public void Dispose()
-        {
-            Dispose(true);
         }
 
         protected virtual void Dispose(bool isDisposing)

@@ -12,10 +12,7 @@ namespace osu.Framework.Logging
 
     public enum LogLevel
     {
-        Debug,
         Verbose,
-        Important,
-        Error,
     }
 
     public readonly record struct LogEntry(string Message, LoggingTarget Target, LogLevel Level);

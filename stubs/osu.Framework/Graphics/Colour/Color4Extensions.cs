@@ -7,15 +7,15 @@ namespace osu.Framework.Graphics.Colour
 {
     public static class Color4Extensions
     {
-        /// <summary>Reads "#rrggbb" or "rrggbb", with an optional alpha pair after them.</summary>
+        /// <summary>Reads "#rrggbb" or "rrggbb", opaque.</summary>
         public static Color4 FromHex(string hex)
         {
             string digits = hex.TrimStart('#');
-            if (digits.Length != 6 && digits.Length != 8)
+            if (digits.Length != 6)
                 throw new ArgumentException($"Not a hex colour: {hex}", nameof(hex));
 
             float channel(int index) => byte.Parse(digits.AsSpan(index * 2, 2), NumberStyles.HexNumber) / 255f;
-            return new Color4(channel(0), channel(1), channel(2), digits.Length == 8 ? channel(3) : 1);
+            return new Color4(channel(0), channel(1), channel(2), 1);
         }
     }
 }

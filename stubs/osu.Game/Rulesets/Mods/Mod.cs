@@ -10,7 +10,6 @@ namespace osu.Game.Rulesets.Mods
         Conversion,
         Automation,
         Fun,
-        System,
     }
 
     public class Mod
