@@ -228,7 +228,7 @@ namespace Example
                 {
                     LivePpCounterPatch.UpdatePanelBeatmapPp(panel);
                     return panel.AuthorText;
-                }, v => beatmap.OnlineID == 0 || v.Contains('·')));
+                }, v => beatmap == unknown || v.Contains('·')));
             }
 
             var display = new SelectedBeatmapDisplay(new Beatmap { BeatmapInfo = held }, new ModHalfTime());

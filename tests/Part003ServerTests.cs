@@ -17,6 +17,7 @@ namespace Tests
             new GameServer.Beatmap(6002, 602, "aa02", "approved", 200),
             new GameServer.Beatmap(6003, 603, "aa03", "ranked", 100),
             new GameServer.Beatmap(6004, 604, "aa04", "ranked", 400),
+            new GameServer.Beatmap(6005, 605, "aa05", "loved", 120),
         });
 
         public ServerFixture()
@@ -143,6 +144,29 @@ namespace Tests
             var outside = new BeatmapPanel(map(6002, "aa02"));
             LivePpCounterPatch.UpdatePanelBeatmapPp(outside);
             Assert.Empty(outside.RowTexts);
+        }
+
+        [Fact]
+        public void SongSelectPanelFindsMapByChecksumAndKeepsUnavailableMarkerOutOfFile()
+        {
+            var songSelect = new SoloSongSelect();
+            var unknown = new BeatmapPanel(map(0, "ff05"));
+            var byChecksum = new BeatmapPanel(map(0, "aa05"));
+            songSelect.Add(unknown);
+            songSelect.Add(byChecksum);
+            Assert.Equal("PP: --", panelLine(unknown));
+            string line = panelLine(byChecksum);
+            Assert.StartsWith("PP: 100% 120pp", line);
+            Assert.Equal("mapped by someone · Loved", waitFor(() =>
+            {
+                LivePpCounterPatch.UpdatePanelBeatmapPp(byChecksum);
+                return byChecksum.AuthorText;
+            }, v => v.Contains('·')));
+
+            string cacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galvero", "Cache", "select-pp.json");
+            string written = waitFor(() => File.Exists(cacheFile) ? File.ReadAllText(cacheFile) : "", v => v.Contains("select|aa05|0|"));
+            Assert.Contains($"\"select|aa05|0|0|0|1.0000|False\":\"{line}\"", written);
+            Assert.DoesNotContain("PP: --", written);
         }
 
         [Fact]

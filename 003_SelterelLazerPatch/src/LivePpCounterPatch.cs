@@ -447,9 +447,9 @@ public static class LivePpCounterPatch
     }
 
     /// <summary>
-    /// The memory cache is updated first. The file is then rewritten whole under a lock through a
-    /// temp file and a replace-move, so a crash never leaves half-written JSON. IO errors propagate
-    /// to the caller's catch.
+    /// The memory cache is updated first. The file is then rewritten under a lock through a temp
+    /// file and a replace-move, so a crash never leaves half-written JSON. The unavailable markers
+    /// stay in memory only. IO errors propagate to the caller's catch.
     /// </summary>
     private static void CacheSelectPp(string key, string value)
     {
@@ -458,7 +458,7 @@ public static class LivePpCounterPatch
         {
             Directory.CreateDirectory(Path.GetDirectoryName(selectPpCachePath)!);
             var tempPath = selectPpCachePath + ".tmp";
-            File.WriteAllText(tempPath, JsonSerializer.Serialize(selectPpCache));
+            File.WriteAllText(tempPath, JsonSerializer.Serialize(selectPpCache.Where(entry => entry.Value != UnavailablePp).ToDictionary()));
             File.Move(tempPath, selectPpCachePath, true);
         }
     }

@@ -107,7 +107,7 @@ namespace GameServer
                 body = new { pp = price(beatmap.BasePp, number("accuracy", 100), number("rate", 1), (int)number("misses", 0)) };
             }
             else if (path is ["api", "v2", "beatmaps", "lookup"] && (beatmap = find(b => b.Checksum == query["checksum"])) != null)
-                body = new { id = beatmap.Id, beatmapset_id = beatmap.SetId };
+                body = new { id = beatmap.Id, beatmapset_id = beatmap.SetId, status = beatmap.Status };
             else if (path is ["api", "v2", "beatmaps", var lookupId] && (beatmap = find(b => b.Id.ToString(CultureInfo.InvariantCulture) == lookupId)) != null)
                 body = new { status = beatmap.Status };
             else
