@@ -53,6 +53,12 @@ namespace Tests
             return value;
         }
 
+        private static string selectPpFile(Func<string, bool> done)
+        {
+            string cacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galvero", "Cache", "select-pp.json");
+            return waitFor(() => File.Exists(cacheFile) ? File.ReadAllText(cacheFile) : "", done);
+        }
+
         private static BeatmapInfo map(int id, string checksum) => new BeatmapInfo { DifficultyName = "Extra", OnlineID = id, MD5Hash = checksum, Metadata = { Author = { Username = "someone" } } };
 
         private static string panelLine(BeatmapPanel panel) => waitFor(() =>
@@ -136,9 +142,8 @@ namespace Tests
                 return panel.AuthorText;
             }, v => v.Contains('·')));
 
-            string cacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galvero", "Cache", "select-pp.json");
             string entry = $"\"select|aa02|6002|0|0|1.0000|False\":\"{line}\"";
-            Assert.Contains(entry, waitFor(() => File.Exists(cacheFile) ? File.ReadAllText(cacheFile) : "", v => v.Contains(entry)));
+            Assert.Contains(entry, selectPpFile(v => v.Contains(entry)));
 
             // the same panel outside song select is left alone
             var outside = new BeatmapPanel(map(6002, "aa02"));
@@ -163,8 +168,7 @@ namespace Tests
                 return byChecksum.AuthorText;
             }, v => v.Contains('·')));
 
-            string cacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galvero", "Cache", "select-pp.json");
-            string written = waitFor(() => File.Exists(cacheFile) ? File.ReadAllText(cacheFile) : "", v => v.Contains("select|aa05|0|"));
+            string written = selectPpFile(v => v.Contains("select|aa05|0|"));
             Assert.Contains($"\"select|aa05|0|0|0|1.0000|False\":\"{line}\"", written);
             Assert.DoesNotContain("PP: --", written);
         }
@@ -197,8 +201,7 @@ namespace Tests
                 songSelect.Add(display);
                 LivePpCounterPatch.UpdateSongSelectPp(display);
                 Assert.Equal("Extra", display.DifficultyText);
-                string cacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galvero", "Cache", "select-pp.json");
-                waitFor(() => File.Exists(cacheFile) ? File.ReadAllText(cacheFile) : "", v => v.Contains("select|aa04"));
+                selectPpFile(v => v.Contains("select|aa04"));
 
                 var panel = new BeatmapPanel(map(6004, "aa04"), new ModDoubleTime());
                 songSelect.Add(panel);
