@@ -43,6 +43,15 @@ namespace Tests
             using var image = task.Result;
             Assert.Equal((2, 2), (image.Width, image.Height));
             Assert.Equal(new SixLabors.ImageSharp.PixelFormats.Rgba32(0, 255, 0, 255), image[1, 1]);
+
+            // an image asked for in the frame of a submitted capture is served too
+            using var request = new PersistentScreenshotter.BufferedCaptureRequest { Buffer = new byte[16], ByteCount = 16 };
+            task = shooter.CaptureAsync();
+            var submitted = shooter.SubmitCaptureToBufferAsync(request);
+            draw();
+            Assert.True(submitted.IsCompleted && task.IsCompleted);
+            using var sameFrame = task.Result;
+            Assert.Equal(image[1, 1], sameFrame[1, 1]);
         }
 
         [Fact]

@@ -96,14 +96,14 @@ namespace osu.Framework.Graphics.Visualisation
         /// </summary>
         public Task<(byte[] Buffer, int ByteCount)> CompleteCaptureToBufferAsync(BufferedCaptureRequest request)
         {
-            if (request.Immediate || request.VeldridReadback == null)
+            if (request.Immediate)
                 return Task.FromResult((request.Buffer, request.ByteCount));
 
             VeldridRenderer? veldridRenderer = renderer as VeldridRenderer;
 
-            // Waits up to 5000 for the readback; on timeout or a non-Veldrid renderer an empty
-            // buffer with zero count is returned.
-            if (veldridRenderer != null && veldridRenderer.CompleteExtractFrameBufferDataToBuffer(request.VeldridReadback, request.Buffer.AsSpan(0, request.ByteCount), 5000))
+            // Waits up to 5000 for the readback; with no readback, on timeout or on a non-Veldrid
+            // renderer an empty buffer with zero count is returned.
+            if (veldridRenderer != null && request.VeldridReadback != null && veldridRenderer.CompleteExtractFrameBufferDataToBuffer(request.VeldridReadback, request.Buffer.AsSpan(0, request.ByteCount), 5000))
                 return Task.FromResult((request.Buffer, request.ByteCount));
 
             return Task.FromResult((Array.Empty<byte>(), 0));
@@ -175,10 +175,14 @@ namespace osu.Framework.Graphics.Visualisation
             submitCaptureToBufferTcs = null;
             submittedCaptureRequest = null;
 
-            // A submitted request takes priority; other pending requests in the same frame are
-            // cleared without being completed.
+            // Image and buffer requests pending in the same frame as a submitted request are
+            // served first, from the same frame buffer.
             if (submitBufferTcs != null && submitRequest != null)
             {
+                captureTcs = tcs;
+                captureToBufferTcs = bufferTcs;
+                onRendered(frameBuffer);
+
                 if (renderer is VeldridRenderer submitVeldridRenderer)
                 {
                     // The previous readback is passed in so the renderer can reuse its staging
@@ -240,8 +244,8 @@ namespace osu.Framework.Graphics.Visualisation
             }
 
             // Fallback path: image capture, or buffer capture on renderers other than Veldrid,
-            // which gets an empty result.
-            var img = renderer.ExtractFrameBufferData(frameBuffer);
+            // which gets an empty result. An image is extracted only when one was asked for.
+            var img = tcs != null ? renderer.ExtractFrameBufferData(frameBuffer) : null;
 
             tcs?.TrySetResult(img);
             bufferTcs?.TrySetResult((Array.Empty<byte>(), 0));
