@@ -86,6 +86,9 @@ namespace Tests
             Assert.Equal(150, LivePpCounterPatch.AdjustPerformance(local, new DifficultyAttributes(), play));
             string answered = waitFor(() => LivePpCounterPatch.AdjustPerformance(local, new DifficultyAttributes(), play).ToString(CultureInfo.InvariantCulture), v => v != "150");
             Assert.Equal(Math.Round(300 * Math.Pow(0.95, 5) * Math.Pow(0.95, 2), 2).ToString(CultureInfo.InvariantCulture), answered);
+            // the next score state shows that server value, not the local one, while its own request runs
+            play.Statistics[HitResult.Great] = 91;
+            Assert.Equal(answered, LivePpCounterPatch.AdjustPerformance(local, new DifficultyAttributes(), play).ToString(CultureInfo.InvariantCulture));
 
             play.Mods = new[] { new Mod("AT", ModType.Automation) };
             Assert.Equal(0, LivePpCounterPatch.AdjustPerformance(local, new DifficultyAttributes(), play));

@@ -1003,7 +1003,7 @@ public static class LivePpCounterPatch
         }
     }
 
-    /// <summary>Live PP: the cached API value for the current score state, otherwise the local fallback while a request runs.</summary>
+    /// <summary>Live PP: the cached API value for the current score state, otherwise the latest accepted API value of this play, otherwise the local fallback.</summary>
     public static double AdjustPerformance(object performance, object difficulty, object score)
     {
         // Unranked mods and DifficultyAdjust with explicit CS, OD or extended limits always show
@@ -1127,9 +1127,9 @@ public static class LivePpCounterPatch
                     }
                 }));
             }
-            // This method always returns the local fallback. Server values reach the counter only
-            // through the cache-hit path above, on a later call with the same score state.
-            return ChooseLivePp(0, fallback);
+            // While the request for this state runs, the latest accepted server value of this play
+            // is shown; the local fallback only before the first one arrives.
+            return ChooseLivePp(stickyExactPp, fallback);
         }
         catch
         {
