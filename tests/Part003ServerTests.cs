@@ -137,7 +137,12 @@ namespace Tests
             songSelect.Add(panel);
             LivePpCounterPatch.UpdatePanelBeatmapPp(panel);
             Assert.Equal("PP: calculating...", Assert.Single(panel.RowTexts));
-            string line = panelLine(panel);
+            // the answer reaches the text on the game's update pass, not on the request's thread
+            selectPpFile(v => v.Contains("select|aa02|"));
+            Thread.Sleep(200);
+            Assert.Equal("PP: calculating...", Assert.Single(panel.RowTexts));
+            songSelect.RunScheduled();
+            string line = Assert.Single(panel.RowTexts);
             Assert.Equal("PP: 100% 200pp | 99% 190.2pp | 98% 180.78pp | 95% 154.76pp", line);
             Assert.Equal("mapped by someone · Approved", waitFor(() =>
             {

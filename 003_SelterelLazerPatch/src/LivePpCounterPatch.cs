@@ -542,7 +542,7 @@ public static class LivePpCounterPatch
                     // The text is refreshed only when this key is still the latest selection.
                     // Otherwise a slow answer would overwrite the current map's text.
                     if (string.Equals(latestSelectKey, key, StringComparison.Ordinal))
-                        SetSpriteText(difficultyText, difficultyName);
+                        ScheduleOnUpdateThread(difficultyText, () => SetSpriteText(difficultyText, difficultyName));
                     TraceToFile($"[selterel-select-pp] id={id} mode={rulesetId} mods={mods} rate={rate:F3} combo={maxCombo} {pp}");
                 }
                 catch (Exception ex)
@@ -673,7 +673,7 @@ public static class LivePpCounterPatch
                     // The panel text is looked up again at completion, so the write goes to the
                     // sprite currently attached to this panel.
                     if (string.Equals(latestSelectKey, key, StringComparison.Ordinal) && panelPpTexts.TryGetValue(panel, out var current))
-                        SetSpriteText(current, pp);
+                        ScheduleOnUpdateThread(current, () => SetSpriteText(current, pp));
                     TraceToFile($"[selterel-panel-pp] ok id={id} mode={rulesetId} mods={mods} rate={rate:F3} {pp}");
                 }
                 catch (Exception ex)
@@ -829,9 +829,10 @@ public static class LivePpCounterPatch
                 for (var i = 0; i < 800; i++)
                 {
                     await Task.Delay(150);
-                    // This recursive call is protected by GetOrAdd: while the poller exists,
-                    // EnsureSongSelectPoller does not start another.
-                    UpdateSongSelectPp(display);
+                    // The update runs on the game's update thread. This recursive call is
+                    // protected by GetOrAdd: while the poller exists, EnsureSongSelectPoller does
+                    // not start another.
+                    ScheduleOnUpdateThread(display, () => UpdateSongSelectPp(display));
                 }
             }
             catch
@@ -1503,7 +1504,7 @@ public static class LivePpCounterPatch
                                       ReadInt(currentBeatmap, "OnlineId") ??
                                       0;
                 if (currentOnlineId == beatmapId)
-                    SetSpriteText(authorText, $"{authorLine} · {status}");
+                    ScheduleOnUpdateThread(authorText, () => SetSpriteText(authorText, $"{authorLine} · {status}"));
             }
             catch
             {
@@ -1803,6 +1804,32 @@ public static class LivePpCounterPatch
         if (value is not null) return value;
         var backing = type.GetField("<" + name + ">k__BackingField", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         return backing?.GetValue(o);
+    }
+
+    /// <summary>
+    /// Background tasks hand drawable changes to the game's update thread through the drawable's
+    /// Schedule, since drawing and layout read the drawables there. Errors are traced and never
+    /// reach the game's update loop.
+    /// </summary>
+    private static void ScheduleOnUpdateThread(object drawable, Action action)
+    {
+        void run()
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                TraceToFile("[selterel-update-thread] error=" + ex.Message);
+            }
+        }
+
+        var schedule = drawable.GetType().GetMethod("Schedule", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, [typeof(Action)]);
+        if (schedule is null)
+            run();
+        else
+            schedule.Invoke(drawable, [(Action)run]);
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 // Stand-in of the framework's drawable: a named, positioned, coloured rectangle in a parent chain that makes a draw node.
 #nullable enable
 using System;
+using System.Collections.Concurrent;
 using osu.Framework.Graphics.Primitives;
 using osu.Framework.Graphics.Shaders;
 using osu.Framework.Layout;
@@ -11,6 +12,8 @@ namespace osu.Framework.Graphics
 {
     public class Drawable
     {
+        private readonly ConcurrentQueue<Action> scheduled = new ConcurrentQueue<Action>();
+
         public string Name { get; set; } = string.Empty;
 
         public Drawable? Parent { get; internal set; }
@@ -75,6 +78,16 @@ namespace osu.Framework.Graphics
 
         public void Invalidate(Invalidation invalidation, InvalidationSource source)
         {
+        }
+
+        /// <summary>Queues an action for the game's update thread; it runs on the host's next update pass.</summary>
+        protected internal void Schedule(Action action) => scheduled.Enqueue(action);
+
+        /// <summary>The host's update pass: runs what was scheduled on this drawable, in order.</summary>
+        public virtual void RunScheduled()
+        {
+            while (scheduled.TryDequeue(out var action))
+                action();
         }
 
         /// <summary>A drawable that is not present, or has no area, has nothing to draw.</summary>

@@ -20,5 +20,13 @@ namespace osu.Framework.Graphics.Containers
             drawable.Parent = this;
             children.Add(drawable);
         }
+
+        /// <summary>Runs this container's scheduled actions, then its children's.</summary>
+        public override void RunScheduled()
+        {
+            base.RunScheduled();
+            for (int i = 0; i < children.Count; i++)
+                children[i].RunScheduled();
+        }
     }
 }
