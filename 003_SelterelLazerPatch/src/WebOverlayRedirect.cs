@@ -269,9 +269,14 @@ public static class WebOverlayRedirect
         return mapped + query;
     }
 
+    /// <summary>
+    /// An absolute URL that RewriteWebsitePath could not parse comes back unchanged, not appended
+    /// to WebsiteRoot.
+    /// </summary>
     public static string BuildWebsiteUrl(string pathAndQuery)
     {
-        return WebsiteRoot.TrimEnd('/') + RewriteWebsitePath(pathAndQuery);
+        var path = RewriteWebsitePath(pathAndQuery);
+        return path.StartsWith('/') ? WebsiteRoot.TrimEnd('/') + path : path;
     }
 
     public static string? OverlayApiDataHint(string overlayTypeName)
