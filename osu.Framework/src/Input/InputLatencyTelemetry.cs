@@ -208,38 +208,38 @@ namespace osu.Framework.Input
 			}
 			// Timing objects are pooled so enqueues make no new allocations once the pool has
 			// warmed up.
-			if (!inputTimingPool.TryTake(out var result))
+			if (!inputTimingPool.TryTake(out var timing))
 			{
-				result = new InputTiming();
+				timing = new InputTiming();
 			}
-			result.Reset(Volatile.Read(in generation), timestamp);
+			timing.Reset(Volatile.Read(in generation), timestamp);
 			lock (inputTimings)
 			{
 				// Remove before Add because ConditionalWeakTable.Add throws on an existing key;
 				// re-enqueuing the same input restarts its timing.
 				inputTimings.Remove(input);
-				inputTimings.Add(input, result);
+				inputTimings.Add(input, timing);
 			}
 		}
 
 		private static void recordCollected(IInput input, long timestamp)
 		{
-			if (!Enabled || !inputTimings.TryGetValue(input, out var value) || value.Generation != Volatile.Read(in generation))
+			if (!Enabled || !inputTimings.TryGetValue(input, out var timing) || timing.Generation != Volatile.Read(in generation))
 			{
 				return;
 			}
 			// Only the first collection of an input is counted; a zero timestamp means it has not
 			// been collected yet.
-			if (Interlocked.CompareExchange(ref value.CollectedAt, timestamp, 0L) == 0)
+			if (Interlocked.CompareExchange(ref timing.CollectedAt, timestamp, 0L) == 0)
 			{
 				Interlocked.Increment(ref collectedEventCount);
-				updateMaximum(ref enqueueToCollectTicksMax, timestamp - value.EnqueuedAt);
+				updateMaximum(ref enqueueToCollectTicksMax, timestamp - timing.EnqueuedAt);
 			}
 		}
 
 		private static void recordApplied(IInput input, long timestamp)
 		{
-			if (!Enabled || !inputTimings.TryGetValue(input, out var value) || value.Generation != Volatile.Read(in generation))
+			if (!Enabled || !inputTimings.TryGetValue(input, out var timing) || timing.Generation != Volatile.Read(in generation))
 			{
 				return;
 			}
@@ -253,22 +253,22 @@ namespace osu.Framework.Input
 				}
 			}
 			Interlocked.Increment(ref appliedEventCount);
-			updateMaximum(ref enqueueToApplyTicksMax, timestamp - value.EnqueuedAt);
-			if (value.CollectedAt != 0)
+			updateMaximum(ref enqueueToApplyTicksMax, timestamp - timing.EnqueuedAt);
+			if (timing.CollectedAt != 0)
 			{
-				updateMaximum(ref collectToApplyTicksMax, timestamp - value.CollectedAt);
+				updateMaximum(ref collectToApplyTicksMax, timestamp - timing.CollectedAt);
 			}
-			latestAppliedEnqueuedAt = value.EnqueuedAt;
+			latestAppliedEnqueuedAt = timing.EnqueuedAt;
 			latestAppliedAt = timestamp;
 			// Each applied input gets a sequence number, so later publish and swap stages count
 			// every input frame once.
 			latestAppliedSequence = Interlocked.Increment(ref nextSequence);
-			inputTimingPool.Add(value);
+			inputTimingPool.Add(timing);
 		}
 
 		private static void recordDiscarded(IInput input)
 		{
-			if (!Enabled || !inputTimings.TryGetValue(input, out var value))
+			if (!Enabled || !inputTimings.TryGetValue(input, out var timing))
 			{
 				return;
 			}
@@ -279,7 +279,7 @@ namespace osu.Framework.Input
 					return;
 				}
 			}
-			inputTimingPool.Add(value);
+			inputTimingPool.Add(timing);
 		}
 
 		private static void recordDrawNodePublished(DrawNode drawNode, long timestamp)
@@ -288,22 +288,22 @@ namespace osu.Framework.Input
 			{
 				return;
 			}
-			long num = latestAppliedSequence;
+			long sequence = latestAppliedSequence;
 			// Zero means nothing has been applied since the last reset, so there is nothing to tie
 			// this draw node to.
-			if (num == 0L)
+			if (sequence == 0L)
 			{
 				return;
 			}
 			DrawFrameTiming drawFrameTiming;
 			lock (drawFrameTimings)
 			{
-				drawFrameTiming = drawFrameTimings.GetValue(drawNode, (DrawNode _) => new DrawFrameTiming());
-				drawFrameTiming.Reset(Volatile.Read(in generation), num, latestAppliedEnqueuedAt, latestAppliedAt, timestamp);
+				drawFrameTiming = drawFrameTimings.GetValue(drawNode, _ => new DrawFrameTiming());
+				drawFrameTiming.Reset(Volatile.Read(in generation), sequence, latestAppliedEnqueuedAt, latestAppliedAt, timestamp);
 			}
 			// The publish latency is recorded only the first time a sequence is published, not
 			// again for later draw nodes carrying the same sequence.
-			if (tryAdvanceSequence(ref lastPublishedSequence, num))
+			if (tryAdvanceSequence(ref lastPublishedSequence, sequence))
 			{
 				updateMaximum(ref applyToPublishTicksMax, timestamp - drawFrameTiming.AppliedAt);
 			}
@@ -320,13 +320,13 @@ namespace osu.Framework.Input
 			long publishedAt;
 			lock (drawFrameTimings)
 			{
-				if (!drawFrameTimings.TryGetValue(drawNode, out var value) || value.Generation != Volatile.Read(in generation))
+				if (!drawFrameTimings.TryGetValue(drawNode, out var timing) || timing.Generation != Volatile.Read(in generation))
 				{
 					return;
 				}
-				sequence = value.Sequence;
-				enqueuedAt = value.EnqueuedAt;
-				publishedAt = value.PublishedAt;
+				sequence = timing.Sequence;
+				enqueuedAt = timing.EnqueuedAt;
+				publishedAt = timing.PublishedAt;
 			}
 			// Swaps of an older or already swapped sequence are skipped, so each input frame
 			// counts once.
@@ -345,15 +345,15 @@ namespace osu.Framework.Input
 		/// </summary>
 		private static bool tryAdvanceSequence(ref long target, long sequence)
 		{
-			long num = Volatile.Read(in target);
-			while (sequence > num)
+			long current = Volatile.Read(in target);
+			while (sequence > current)
 			{
-				long num2 = Interlocked.CompareExchange(ref target, sequence, num);
-				if (num2 == num)
+				long observed = Interlocked.CompareExchange(ref target, sequence, current);
+				if (observed == current)
 				{
 					return true;
 				}
-				num = num2;
+				current = observed;
 			}
 			return false;
 		}
@@ -366,21 +366,21 @@ namespace osu.Framework.Input
 			{
 				return;
 			}
-			long num = Volatile.Read(in target);
-			while (value > num)
+			long current = Volatile.Read(in target);
+			while (value > current)
 			{
-				long num2 = Interlocked.CompareExchange(ref target, value, num);
-				if (num2 == num)
+				long observed = Interlocked.CompareExchange(ref target, value, current);
+				if (observed == current)
 				{
 					break;
 				}
-				num = num2;
+				current = observed;
 			}
 		}
 
 		private static double toMilliseconds(long ticks)
 		{
-			return (double)ticks * 1000.0 / (double)Stopwatch.Frequency;
+			return ticks * 1000.0 / Stopwatch.Frequency;
 		}
 
 		private static void resetState()

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using osu.Framework.Graphics;
+using osu.Framework.Logging;
 
 namespace osu.Framework.Statistics
 {
@@ -70,27 +71,25 @@ namespace osu.Framework.Statistics
 			public void Exit()
 			{
 				long timestamp = Stopwatch.GetTimestamp();
-				int depth;
 				// Pops the innermost node; Exit must pair with an earlier Enter on the same state,
 				// since an extra Exit drives the depth below zero and indexes the stack out of
 				// range.
-				Depth = (depth = Depth - 1);
-				int num = depth;
-				Node node = Stack[num];
-				long num2 = timestamp - node.Start;
+				int depth = --Depth;
+				Node node = Stack[depth];
+				long total = timestamp - node.Start;
 				// Own time is the node's span minus the time spent inside its measured children,
 				// clamped at zero. Example: total 10 ticks with children 7 gives own 3.
-				long num3 = Math.Max(0L, num2 - node.Children);
-				if (num > 0)
+				long own = Math.Max(0L, total - node.Children);
+				if (depth > 0)
 				{
 					// The whole span of this node, diagnostic overhead included, is charged to the
 					// parent as child time, so the parent's own time leaves it out.
-					Stack[num - 1].Children += num2;
+					Stack[depth - 1].Children += total;
 				}
 				// Clears the slot so the stack keeps no reference to a drawable that has been
 				// popped.
-				Stack[num] = default(Node);
-				Add(node.Drawable, num2, num3, num);
+				Stack[depth] = default(Node);
+				Add(node.Drawable, total, own, depth);
 			}
 
 			public void Reset(long id)
@@ -129,17 +128,17 @@ namespace osu.Framework.Statistics
 				}
 				// Once the buffer is full, the smallest entry by the metric is found and replaced
 				// only when the new value is strictly larger, so ties keep the earlier sample.
-				int num = 0;
+				int smallest = 0;
 				for (int i = 1; i < count; i++)
 				{
-					if (metric(destination[i]) < metric(destination[num]))
+					if (metric(destination[i]) < metric(destination[smallest]))
 					{
-						num = i;
+						smallest = i;
 					}
 				}
-				if (value > metric(destination[num]))
+				if (value > metric(destination[smallest]))
 				{
-					destination[num] = sample;
+					destination[smallest] = sample;
 				}
 			}
 
@@ -147,52 +146,52 @@ namespace osu.Framework.Statistics
 			{
 				double ms(long value)
 				{
-					return (double)value * 1000.0 / (double)Stopwatch.Frequency;
+					return value * 1000.0 / Stopwatch.Frequency;
 				}
-				string text = ((category == "UPDATE_TREE") ? "tree_ms" : "mask_ms");
-				osu.Framework.Logging.Logger.Log($"DRARAZO_SLOW_{category} frame={frameId} {text}={ms(ticks):F2} measured_own_ms={ms(summedOwn):F2} nodes={sampleCount} note=exclusive_excludes_descendant_calls_but_includes_diagnostic_overhead", osu.Framework.Logging.LoggingTarget.Performance, osu.Framework.Logging.LogLevel.Verbose, true);
+				string timeLabel = category == "UPDATE_TREE" ? "tree_ms" : "mask_ms";
+				Logger.Log($"DRARAZO_SLOW_{category} frame={frameId} {timeLabel}={ms(ticks):F2} measured_own_ms={ms(summedOwn):F2} nodes={sampleCount} note=exclusive_excludes_descendant_calls_but_includes_diagnostic_overhead", LoggingTarget.Performance, LogLevel.Verbose, true);
 				// Per-type totals and top lists are rebuilt from the samples on each report, so a
 				// state reused across frames carries no stale figures.
 				types.Clear();
 				Array.Clear(topOwn);
 				Array.Clear(topTotal);
-				ownCount = (totalCount = 0);
+				ownCount = totalCount = 0;
 				for (int i = 0; i < sampleCount; i++)
 				{
 					Sample sample = samples[i];
 					Type type = sample.Drawable.GetType();
-					if (!types.TryGetValue(type, out var value))
+					if (!types.TryGetValue(type, out var typeTotal))
 					{
-						types.Add(type, value = new TypeTotal());
+						types.Add(type, typeTotal = new TypeTotal());
 					}
-					value.Count++;
-					value.Own += sample.Own;
-					addTop(topOwn, ref ownCount, sample, sample.Own, (Sample s) => s.Own);
-					addTop(topTotal, ref totalCount, sample, sample.Total, (Sample s) => s.Total);
+					typeTotal.Count++;
+					typeTotal.Own += sample.Own;
+					addTop(topOwn, ref ownCount, sample, sample.Own, s => s.Own);
+					addTop(topTotal, ref totalCount, sample, sample.Total, s => s.Total);
 				}
 				StringBuilder stringBuilder = new StringBuilder($"DRARAZO_{category}_TYPES frame={frameId} ");
 				// Only the ten types with the most own time are logged, largest first.
-				foreach (KeyValuePair<Type, TypeTotal> item in types.OrderByDescending<KeyValuePair<Type, TypeTotal>, long>((KeyValuePair<Type, TypeTotal> p) => p.Value.Own).Take(10))
+				foreach (KeyValuePair<Type, TypeTotal> item in types.OrderByDescending(p => p.Value.Own).Take(10))
 				{
 					stringBuilder.Append($"{item.Key.Name}:{ms(item.Value.Own):F2}ms/{item.Value.Count} ");
 				}
-				osu.Framework.Logging.Logger.Log(stringBuilder.ToString(), osu.Framework.Logging.LoggingTarget.Performance, osu.Framework.Logging.LogLevel.Verbose, true);
-				reportSamples($"DRARAZO_{category}_OWN frame={frameId}", topOwn.Take(ownCount).OrderByDescending<Sample, long>((Sample s) => s.Own));
-				reportSamples($"DRARAZO_{category}_SUBTREES frame={frameId}", topTotal.Take(totalCount).OrderByDescending<Sample, long>((Sample s) => s.Total));
+				Logger.Log(stringBuilder.ToString(), LoggingTarget.Performance, LogLevel.Verbose, true);
+				reportSamples($"DRARAZO_{category}_OWN frame={frameId}", topOwn.Take(ownCount).OrderByDescending(s => s.Own));
+				reportSamples($"DRARAZO_{category}_SUBTREES frame={frameId}", topTotal.Take(totalCount).OrderByDescending(s => s.Total));
 			}
 
 			private static void reportSamples(string label, IEnumerable<Sample> samples)
 			{
 				double ms(long ticks)
 				{
-					return (double)ticks * 1000.0 / (double)Stopwatch.Frequency;
+					return ticks * 1000.0 / Stopwatch.Frequency;
 				}
 				StringBuilder stringBuilder = new StringBuilder(label);
 				foreach (Sample sample in samples)
 				{
 					Drawable drawable = sample.Drawable;
 					string typeName = drawable.GetType().Name;
-					string name = (drawable.Name ?? string.Empty);
+					string name = drawable.Name ?? string.Empty;
 					// Names are cut to 48 characters, and spaces and line breaks become
 					// underscores, so each entry stays one bracketed token on a single log line.
 					if (name.Length > 48)
@@ -200,12 +199,12 @@ namespace osu.Framework.Statistics
 						name = name.Substring(0, 48);
 					}
 					name = name.Replace(' ', '_').Replace('\n', '_').Replace('\r', '_');
-					string parentName = (drawable.Parent?.GetType().Name ?? "-");
+					string parentName = drawable.Parent?.GetType().Name ?? "-";
 					// A drawable with no name is shown by its type alone, without a colon.
-					string suffix = (name.Length > 0) ? (":" + name) : string.Empty;
+					string suffix = name.Length > 0 ? ":" + name : string.Empty;
 					stringBuilder.Append($" [{typeName}{suffix}<-{parentName} depth={sample.Depth} own={ms(sample.Own):F2}ms total={ms(sample.Total):F2}ms]");
 				}
-				osu.Framework.Logging.Logger.Log(stringBuilder.ToString(), osu.Framework.Logging.LoggingTarget.Performance, osu.Framework.Logging.LogLevel.Verbose, true);
+				Logger.Log(stringBuilder.ToString(), LoggingTarget.Performance, LogLevel.Verbose, true);
 			}
 		}
 
@@ -238,7 +237,7 @@ namespace osu.Framework.Statistics
 
 		public static void BeginMaskingFrame(Drawable root)
 		{
-			(currentMasking ?? (currentMasking = new FrameState())).Reset(nextFrame);
+			(currentMasking ??= new FrameState()).Reset(nextFrame);
 			currentMasking.Enter(root);
 		}
 
@@ -266,7 +265,7 @@ namespace osu.Framework.Statistics
 		public static void ReportMaskingFrame(long maskingTicks)
 		{
 			// Masking frames are reported from 30 ms, below the 50 ms update threshold.
-			if ((double)maskingTicks * 1000.0 / (double)Stopwatch.Frequency >= 30.0)
+			if (maskingTicks * 1000.0 / Stopwatch.Frequency >= 30.0)
 			{
 				currentMasking!.Report(maskingTicks, "MASKING");
 			}
@@ -274,7 +273,7 @@ namespace osu.Framework.Statistics
 
 		public static void BeginFrame(Drawable root)
 		{
-			(current ?? (current = new FrameState())).Reset(++nextFrame);
+			(current ??= new FrameState()).Reset(++nextFrame);
 			current.Enter(root);
 		}
 
@@ -297,7 +296,7 @@ namespace osu.Framework.Statistics
 		{
 			// Frames shorter than 50 ms are not reported; the samples are simply overwritten by
 			// the next Reset.
-			if ((double)treeTicks * 1000.0 / (double)Stopwatch.Frequency >= 50.0)
+			if (treeTicks * 1000.0 / Stopwatch.Frequency >= slow_frame_ms)
 			{
 				current!.Report(treeTicks, "UPDATE_TREE");
 			}

@@ -73,7 +73,7 @@ namespace osu.Framework.Threading
 
             // BASS keeps the current device per thread, so this callback thread selects device 0
             // before reading.
-            ManagedBass.Bass.CurrentDevice = 0;
+            Bass.CurrentDevice = 0;
 
             // Keep each chunk aligned to complete stereo frames while bounding the native stack buffer
             // independently of the size chosen by SDL.

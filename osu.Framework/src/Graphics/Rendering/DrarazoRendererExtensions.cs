@@ -10,10 +10,10 @@ namespace osu.Framework.Graphics.Rendering
         /// Adds a 4-vertex quad to the default quad batch.
         /// </summary>
         public static void AddDefaultBatchQuad(this IRenderer renderer,
-            in osu.Framework.Graphics.Rendering.Vertices.TexturedVertex2D v1,
-            in osu.Framework.Graphics.Rendering.Vertices.TexturedVertex2D v2,
-            in osu.Framework.Graphics.Rendering.Vertices.TexturedVertex2D v3,
-            in osu.Framework.Graphics.Rendering.Vertices.TexturedVertex2D v4)
+            in TexturedVertex2D v1,
+            in TexturedVertex2D v2,
+            in TexturedVertex2D v3,
+            in TexturedVertex2D v4)
         {
             // The action is fetched once so all four vertices go to the same batch.
             var add = renderer.DefaultQuadBatch.AddAction;

@@ -1,4 +1,5 @@
 using System;
+using osu.Framework.Configuration;
 using Veldrid;
 
 namespace osu.Framework.Graphics.Veldrid
@@ -8,11 +9,11 @@ namespace osu.Framework.Graphics.Veldrid
         /// <summary>
         /// Only Vulkan renderer types fall back; for others device loss is never reported.
         /// </summary>
-        public static bool ShouldFallback(osu.Framework.Configuration.RendererType renderer, Exception exception)
+        public static bool ShouldFallback(RendererType renderer, Exception exception)
         {
-            if (renderer != osu.Framework.Configuration.RendererType.Mora_Vulkan
-                && renderer != osu.Framework.Configuration.RendererType.Deferred_Vulkan
-                && renderer != osu.Framework.Configuration.RendererType.Vulkan)
+            if (renderer != RendererType.Mora_Vulkan
+                && renderer != RendererType.Deferred_Vulkan
+                && renderer != RendererType.Vulkan)
             {
                 return false;
             }

@@ -55,13 +55,13 @@ namespace osu.Framework.IO.Stores
 		{
 			lock (sync)
 			{
-				if (!pages.TryGetValue(key, out var value))
+				if (!pages.TryGetValue(key, out var node))
 				{
 					return null;
 				}
-				order.Remove(value);
-				order.AddLast(value);
-				return value.Value.Pixels;
+				order.Remove(node);
+				order.AddLast(node);
+				return node.Value.Pixels;
 			}
 		}
 
@@ -69,17 +69,17 @@ namespace osu.Framework.IO.Stores
 		{
 			if (!CanCache(pixels.Length))
 			{
-				throw new ArgumentOutOfRangeException("pixels");
+				throw new ArgumentOutOfRangeException(nameof(pixels));
 			}
 			lock (sync)
 			{
 				// A key already cached keeps its first array; the array passed in is dropped and
 				// the cached one returned, so callers should use the return value.
-				if (pages.TryGetValue(key, out var value))
+				if (pages.TryGetValue(key, out var node))
 				{
-					order.Remove(value);
-					order.AddLast(value);
-					return value.Value.Pixels;
+					order.Remove(node);
+					order.AddLast(node);
+					return node.Value.Pixels;
 				}
 				// Written as a subtraction so it cannot overflow near the limit; evicts from the
 				// least recently used end until the new page fits.
