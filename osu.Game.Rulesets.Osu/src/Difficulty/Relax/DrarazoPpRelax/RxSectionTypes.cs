@@ -30,8 +30,8 @@ internal static class RxSectionTypes
 			// Each section's weight is a blend of its aim and speed shares, mixed in the ratio of
 			// the aim and speed PP raised to 1.1; dividing by their sum keeps the blend a weighted
 			// average.
-			double isStream = (aim * at(aimShares, k) + speed * at(speedShares, k)) / (aim + speed);
-			streamShare += isStream * streamFractions[k];
+			double sectionWeight = (aim * at(aimShares, k) + speed * at(speedShares, k)) / (aim + speed);
+			streamShare += sectionWeight * streamFractions[k];
 		}
 
 		// The shares each sum to one and the fractions stay between 0 and 1, so the clamp only
@@ -50,16 +50,16 @@ internal static class RxSectionTypes
 
 		// The first 85% of sections set a ceiling of 1.35 times their highest peak (at least 1);
 		// later peaks above it keep only 62% of the excess.
-		int outliers = (int)MathF.Floor(n * 0.85f);
-		if (n > 5 && outliers > 0)
+		int outlierStart = (int)MathF.Floor(n * 0.85f);
+		if (n > 5 && outlierStart > 0)
 		{
 			float percentile = 0;
-			for (int i = 0; i < outliers; ++i)
+			for (int i = 0; i < outlierStart; ++i)
 				percentile = MathF.Max(percentile, adjusted[i]);
 
 			float ceiling = MathF.Max(percentile * 1.35f, 1);
 
-			for (int i = outliers; i < n; ++i)
+			for (int i = outlierStart; i < n; ++i)
 			{
 				if (adjusted[i] > ceiling)
 					adjusted[i] = ceiling + (adjusted[i] - ceiling) * 0.62f;
@@ -119,7 +119,7 @@ internal static class RxSectionTypes
 		var stream = RxStreamMapNerf.StreamNotes(beatmap);
 
 		// The circle diameter at this CS, e.g. CS 4 gives 2 * (54.4 - 17.92) = 72.96.
-		double p = 2 * (54.4 - 4.48 * beatmap.CircleSize);
+		double diameter = 2 * (54.4 - 4.48 * beatmap.CircleSize);
 
 		var counts = new int[sections];
 		var streamCounts = new int[sections];
@@ -135,7 +135,7 @@ internal static class RxSectionTypes
 			counts[k]++;
 
 			// Stream notes closer than 0.2 diameters to the previous object are not counted.
-			if (stream[i] && i > 0 && distance(hitObjects[i], hitObjects[i - 1]) >= stream_min_spacing * p)
+			if (stream[i] && i > 0 && distance(hitObjects[i], hitObjects[i - 1]) >= stream_min_spacing * diameter)
 				streamCounts[k]++;
 		}
 
