@@ -591,8 +591,7 @@ public static class LivePpCounterPatch
 
             var difficultyText = ReadMember(panel, "difficultyText");
             var authorText = ReadMember(panel, "authorText");
-            var beatmapLease = ReadMember(panel, "beatmap");
-            var info = beatmapLease;
+            var info = ReadMember(panel, "beatmap");
             if (info is null || difficultyText is null || authorText is null)
             {
                 TraceToFile($"[selterel-panel-pp] skip missing fields " +
@@ -777,8 +776,8 @@ public static class LivePpCounterPatch
 
             try
             {
-                var fontStore = panel.GetType().Assembly.GetType("osu.Game.Graphics.OsuFont");
-                var style = fontStore?.GetProperty("Style", BindingFlags.Static | BindingFlags.Public)?.GetValue(null);
+                var osuFont = panel.GetType().Assembly.GetType("osu.Game.Graphics.OsuFont");
+                var style = osuFont?.GetProperty("Style", BindingFlags.Static | BindingFlags.Public)?.GetValue(null);
                 var caption1 = style?.GetType().GetProperty("Caption1")?.GetValue(style);
                 if (caption1 is not null)
                     spriteType.GetProperty("Font")?.SetValue(text, caption1);
@@ -790,23 +789,23 @@ public static class LivePpCounterPatch
             SetSpriteText(text, "");
 
             // Add to the parent of the native star rating display, preferring Insert at index 1.
-            MethodInfo? insertOrAdd = null;
+            MethodInfo? insert = null;
             MethodInfo? add = null;
-            for (var t = parent.GetType(); t != null && (insertOrAdd == null || add == null); t = t.BaseType)
+            for (var t = parent.GetType(); t != null && (insert == null || add == null); t = t.BaseType)
             {
                 foreach (var m in t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
                 {
                     var ps = m.GetParameters();
-                    if (insertOrAdd == null && m.Name == "Insert" && ps.Length == 2 && ps[0].ParameterType == typeof(int) && ps[1].ParameterType.IsAssignableFrom(spriteType))
-                        insertOrAdd = m;
+                    if (insert == null && m.Name == "Insert" && ps.Length == 2 && ps[0].ParameterType == typeof(int) && ps[1].ParameterType.IsAssignableFrom(spriteType))
+                        insert = m;
                     if (add == null && m.Name == "Add" && ps.Length == 1 && ps[0].ParameterType.IsAssignableFrom(spriteType))
                         add = m;
                 }
             }
             // Insert at index 1 puts the text right after the first child. If that fails, it is
             // added at the end.
-            if (insertOrAdd != null)
-                insertOrAdd.Invoke(parent, [1, text]);
+            if (insert != null)
+                insert.Invoke(parent, [1, text]);
             else if (add != null)
                 add.Invoke(parent, [text]);
             else
@@ -1002,7 +1001,7 @@ public static class LivePpCounterPatch
             await using var stream = await response.Content.ReadAsStreamAsync();
             using var doc = await JsonDocument.ParseAsync(stream);
             return TryReadPp(doc.RootElement, out var pp) && pp > 0
-                ? LogRawSelectPp(rawKey, Math.Round(pp, 2))
+                ? CacheRawSelectPp(rawKey, Math.Round(pp, 2))
                 : null;
         }
         catch
@@ -1010,7 +1009,7 @@ public static class LivePpCounterPatch
             return null;
         }
 
-        double LogRawSelectPp(string rawKey, double pp)
+        double CacheRawSelectPp(string rawKey, double pp)
         {
             rawSelectPpCache[rawKey] = pp;
             return pp;
@@ -1214,10 +1213,10 @@ public static class LivePpCounterPatch
         var hasHt = (mods & 256) != 0;
         if (hasDt)
         {
-            var mods2 = score.GetType().GetProperty("Mods", BindingFlags.Instance | BindingFlags.Public)?.GetValue(score) as System.Collections.IEnumerable;
-            if (mods2 is not null)
+            var scoreMods = score.GetType().GetProperty("Mods", BindingFlags.Instance | BindingFlags.Public)?.GetValue(score) as System.Collections.IEnumerable;
+            if (scoreMods is not null)
             {
-                foreach (var mod in mods2)
+                foreach (var mod in scoreMods)
                 {
                     if (mod is null) continue;
                     var acronym = mod.GetType().GetProperty("Acronym", BindingFlags.Instance | BindingFlags.Public)?.GetValue(mod)?.ToString() ?? "";
@@ -1225,10 +1224,10 @@ public static class LivePpCounterPatch
                     if (TryReadModSpeedChange(mod, out var directRate)) return ResolveSpeedRate(mods, directRate);
                     var settings = mod.GetType().GetProperty("Settings", BindingFlags.Instance | BindingFlags.Public)?.GetValue(mod);
                     if (settings is null) continue;
-                    var scProp = settings.GetType().GetProperty("speed_change", BindingFlags.Instance | BindingFlags.Public)?.GetValue(settings);
-                    if (scProp is double sc && sc > 0) return ResolveSpeedRate(mods, sc);
-                    var sc2 = settings.GetType().GetProperty("SpeedChange", BindingFlags.Instance | BindingFlags.Public)?.GetValue(settings);
-                    if (sc2 is double s2 && s2 > 0) return ResolveSpeedRate(mods, s2);
+                    var apiSpeedChange = settings.GetType().GetProperty("speed_change", BindingFlags.Instance | BindingFlags.Public)?.GetValue(settings);
+                    if (apiSpeedChange is double apiRate && apiRate > 0) return ResolveSpeedRate(mods, apiRate);
+                    var typedSpeedChange = settings.GetType().GetProperty("SpeedChange", BindingFlags.Instance | BindingFlags.Public)?.GetValue(settings);
+                    if (typedSpeedChange is double typedRate && typedRate > 0) return ResolveSpeedRate(mods, typedRate);
                 }
             }
             // This default is used when no DT or NC mod object gives a usable speed. The server is
@@ -1237,10 +1236,10 @@ public static class LivePpCounterPatch
         }
         if (hasHt)
         {
-            var mods2 = score.GetType().GetProperty("Mods", BindingFlags.Instance | BindingFlags.Public)?.GetValue(score) as System.Collections.IEnumerable;
-            if (mods2 is not null)
+            var scoreMods = score.GetType().GetProperty("Mods", BindingFlags.Instance | BindingFlags.Public)?.GetValue(score) as System.Collections.IEnumerable;
+            if (scoreMods is not null)
             {
-                foreach (var mod in mods2)
+                foreach (var mod in scoreMods)
                 {
                     if (mod is null) continue;
                     var acronym = mod.GetType().GetProperty("Acronym", BindingFlags.Instance | BindingFlags.Public)?.GetValue(mod)?.ToString() ?? "";
@@ -1248,10 +1247,10 @@ public static class LivePpCounterPatch
                     if (TryReadModSpeedChange(mod, out var directRate)) return ResolveSpeedRate(mods, directRate);
                     var settings = mod.GetType().GetProperty("Settings", BindingFlags.Instance | BindingFlags.Public)?.GetValue(mod);
                     if (settings is null) continue;
-                    var scProp = settings.GetType().GetProperty("speed_change", BindingFlags.Instance | BindingFlags.Public)?.GetValue(settings);
-                    if (scProp is double sc && sc > 0) return ResolveSpeedRate(mods, sc);
-                    var sc2 = settings.GetType().GetProperty("SpeedChange", BindingFlags.Instance | BindingFlags.Public)?.GetValue(settings);
-                    if (sc2 is double s2 && s2 > 0) return ResolveSpeedRate(mods, s2);
+                    var apiSpeedChange = settings.GetType().GetProperty("speed_change", BindingFlags.Instance | BindingFlags.Public)?.GetValue(settings);
+                    if (apiSpeedChange is double apiRate && apiRate > 0) return ResolveSpeedRate(mods, apiRate);
+                    var typedSpeedChange = settings.GetType().GetProperty("SpeedChange", BindingFlags.Instance | BindingFlags.Public)?.GetValue(settings);
+                    if (typedSpeedChange is double typedRate && typedRate > 0) return ResolveSpeedRate(mods, typedRate);
                 }
             }
             return (0.75, "default_ht");
@@ -1276,10 +1275,10 @@ public static class LivePpCounterPatch
                 if (TryReadModSpeedChange(mod, out var directRate)) return ResolveSpeedRate(mods, directRate);
                 var settings = mod.GetType().GetProperty("Settings", BindingFlags.Instance | BindingFlags.Public)?.GetValue(mod);
                 if (settings is null) continue;
-                var scProp = settings.GetType().GetProperty("speed_change", BindingFlags.Instance | BindingFlags.Public)?.GetValue(settings);
-                if (scProp is double sc && sc > 0) return ResolveSpeedRate(mods, sc);
-                var sc2 = settings.GetType().GetProperty("SpeedChange", BindingFlags.Instance | BindingFlags.Public)?.GetValue(settings);
-                if (sc2 is double s2 && s2 > 0) return ResolveSpeedRate(mods, s2);
+                var apiSpeedChange = settings.GetType().GetProperty("speed_change", BindingFlags.Instance | BindingFlags.Public)?.GetValue(settings);
+                if (apiSpeedChange is double apiRate && apiRate > 0) return ResolveSpeedRate(mods, apiRate);
+                var typedSpeedChange = settings.GetType().GetProperty("SpeedChange", BindingFlags.Instance | BindingFlags.Public)?.GetValue(settings);
+                if (typedSpeedChange is double typedRate && typedRate > 0) return ResolveSpeedRate(mods, typedRate);
             }
         }
         if (hasDt) return (1.5, "default_dt");
@@ -1938,7 +1937,7 @@ public static class LivePpCounterPatch
     {
         var aim = ReadDouble(d, "AimDifficultStrainCount") ?? 0;
         var speed = ReadDouble(d, "SpeedDifficultStrainCount") ?? 0;
-        return speed > 0 ? System.Math.Round(aim / speed * 100d) / 100d : double.MaxValue;
+        return speed > 0 ? Math.Round(aim / speed * 100d) / 100d : double.MaxValue;
     }
 
     private static int ReadMisses(object score) => ReadStatistic(score, "Miss", "miss");

@@ -27,8 +27,8 @@ public static class ReplaySubmissionPatch
     {
         try
         {
-            var token = FindMethod(player, "handleTokenRetrieval");
-            if (token is null || token.Invoke(player, null) is not bool b || !b)
+            var retrieveToken = FindMethod(player, "handleTokenRetrieval");
+            if (retrieveToken is null || retrieveToken.Invoke(player, null) is not bool retrieved || !retrieved)
                 return Task.CompletedTask;
 
             if (GetMember(player, "token") is null)

@@ -29,8 +29,7 @@ public static class WebOverlayRedirect
     {
         get
         {
-            var fromGame = ResolveServerRoot();
-            return fromGame;
+            return ResolveServerRoot();
         }
     }
 
