@@ -2,5 +2,5 @@
 /// Resolve takes no arguments, so implementations draw the value from their own state.
 /// </summary>
 internal interface IValueResolver {
-    bd Resolve();
+    ResolvedValue Resolve();
 }

@@ -1,5 +1,5 @@
 /// <summary>
 /// The value that IValueResolver.Resolve hands back.
 /// </summary>
-internal class bd {
+internal class ResolvedValue {
 }
