@@ -67,14 +67,14 @@ namespace Example
         {
             var allocator = new AtlasRegionAllocator(new RectangleI(0, 0, 100, 100));
             var first = allocator.Allocate(60, 60, 0);
-            Print("F1", "Allocate(60x60)", first);
-            Print("F1", "Allocate(30x20, padding 2)", allocator.Allocate(30, 20, 2));
+            Print("atlas regions", "Allocate(60x60)", first);
+            Print("atlas regions", "Allocate(30x20, padding 2)", allocator.Allocate(30, 20, 2));
             allocator.Free(first!.Value, 0);
-            Print("F1", "Free(first), free rectangles", allocator.FreeRectCount);
-            Print("F1", "Allocate(50x50) reuses the freed region", allocator.Allocate(50, 50, 0));
-            Print("F1", "Allocate(120x10), too large", allocator.Allocate(120, 10, 0));
-            Print("F1", "counters allocate/free/merge", $"{allocator.AllocateCount}/{allocator.FreeCount}/{allocator.MergeCount}");
-            Print("F1", "FragmentationRatio", allocator.FragmentationRatio);
+            Print("atlas regions", "Free(first), free rectangles", allocator.FreeRectCount);
+            Print("atlas regions", "Allocate(50x50) reuses the freed region", allocator.Allocate(50, 50, 0));
+            Print("atlas regions", "Allocate(120x10), too large", allocator.Allocate(120, 10, 0));
+            Print("atlas regions", "counters allocate/free/merge", $"{allocator.AllocateCount}/{allocator.FreeCount}/{allocator.MergeCount}");
+            Print("atlas regions", "FragmentationRatio", allocator.FragmentationRatio);
         }
 
         private static void glyphPages()
@@ -82,12 +82,12 @@ namespace Example
             var cache = new RawGlyphPageCache(100);
             cache.Add("font-a:0", new byte[40]);
             cache.Add("font-a:1", new byte[40]);
-            Print("F2", "Get(font-a:0) refreshes it", cache.Get("font-a:0") != null);
+            Print("glyph pages", "Get(font-a:0) refreshes it", cache.Get("font-a:0") != null);
             cache.Add("font-b:0", new byte[40]);
-            Print("F2", "third page evicts the least recently used, Get(font-a:1)", cache.Get("font-a:1")?.Length);
-            Print("F2", "Get(font-a:0)", cache.Get("font-a:0")?.Length);
-            Print("F2", "CachedBytes", cache.CachedBytes);
-            Print("F2", "CanCache(0)", cache.CanCache(0));
+            Print("glyph pages", "third page evicts the least recently used, Get(font-a:1)", cache.Get("font-a:1")?.Length);
+            Print("glyph pages", "Get(font-a:0)", cache.Get("font-a:0")?.Length);
+            Print("glyph pages", "CachedBytes", cache.CachedBytes);
+            Print("glyph pages", "CanCache(0)", cache.CanCache(0));
         }
 
         private static void pixelAccounting()
@@ -98,8 +98,8 @@ namespace Example
             PixelSourceStatistics.SetCurrentSource("cursor-trail");
             DrarazoRendererExtensions.RecordCustomMeshPixels(800);
             DrarazoRendererExtensions.RecordCustomMeshPixels(-50);
-            Print("F3", "snapshot", string.Join(", ", PixelSourceStatistics.TakeSnapshot().Select(p => $"{p.Key}={p.Value}")));
-            Print("F3", "frame Pixels added", FrameStatistics.Get(StatisticsCounterType.Pixels) - before);
+            Print("pixel accounting", "snapshot", string.Join(", ", PixelSourceStatistics.TakeSnapshot().Select(p => $"{p.Key}={p.Value}")));
+            Print("pixel accounting", "frame Pixels added", FrameStatistics.Get(StatisticsCounterType.Pixels) - before);
         }
 
         private static void defaultQuadBatch()
@@ -111,7 +111,7 @@ namespace Example
                 new TexturedVertex2D { Position = new Vector2(8, 0), Colour = colour },
                 new TexturedVertex2D { Position = new Vector2(8, 8), Colour = colour },
                 new TexturedVertex2D { Position = new Vector2(0, 8), Colour = colour });
-            Print("F4", "vertices in the default quad batch", renderer.DefaultQuadBatch.Count);
+            Print("default quad batch", "vertices in the default quad batch", renderer.DefaultQuadBatch.Count);
         }
 
         private static void freezeDetector()
@@ -123,10 +123,10 @@ namespace Example
             detector.NewFrame(16.7);
             detector.NewFrame(48);
             detector.NewFrame(75);
-            Print("F5", "frames 16.7, 48 and 75 ms (75 inside the 200 ms cooldown), slow-frame lines", Logger.Entries.Count(e => e.Message.StartsWith("[FreezeDetector]")) - before);
+            Print("freeze detector", "frames 16.7, 48 and 75 ms (75 inside the 200 ms cooldown), slow-frame lines", Logger.Entries.Count(e => e.Message.StartsWith("[FreezeDetector]")) - before);
             Thread.Sleep(250);
             detector.NewFrame(31);
-            Print("F5", "frame 31 ms after the cooldown", Logger.Entries.Last().Message);
+            Print("freeze detector", "frame 31 ms after the cooldown", Logger.Entries.Last().Message);
             FreezeDetector.IsEnabled = false;
         }
 
@@ -145,7 +145,7 @@ namespace Example
                 frames++;
             }
 
-            Print("F6", "frames until the phase line", frames);
+            Print("update phases", "frames until the phase line", frames);
         }
 
         private class Playfield : Container<Drawable>
@@ -171,7 +171,7 @@ namespace Example
             UpdateTreeDiagnostics.EndFrame();
             int before = Logger.Entries.Count;
             UpdateTreeDiagnostics.ReportFrame(Stopwatch.GetTimestamp() - start);
-            Print("F7", "slow frame (55 ms) lines", Logger.Entries.Count - before);
+            Print("update tree", "slow frame (55 ms) lines", Logger.Entries.Count - before);
 
             UpdateTreeDiagnostics.BeginFrame(root);
             UpdateTreeDiagnostics.EnterNode(circle);
@@ -179,7 +179,7 @@ namespace Example
             UpdateTreeDiagnostics.EndFrame();
             before = Logger.Entries.Count;
             UpdateTreeDiagnostics.ReportFrame(Stopwatch.Frequency / 1000);
-            Print("F7", "fast frame (1 ms) lines", Logger.Entries.Count - before);
+            Print("update tree", "fast frame (1 ms) lines", Logger.Entries.Count - before);
 
             start = Stopwatch.GetTimestamp();
             UpdateTreeDiagnostics.BeginMaskingFrame(root);
@@ -189,7 +189,7 @@ namespace Example
             UpdateTreeDiagnostics.EndMaskingFrame();
             before = Logger.Entries.Count;
             UpdateTreeDiagnostics.ReportMaskingFrame(Stopwatch.GetTimestamp() - start);
-            Print("F7", "slow masking frame (32 ms) lines", Logger.Entries.Count - before);
+            Print("update tree", "slow masking frame (32 ms) lines", Logger.Entries.Count - before);
         }
 
         private class KeyInput : IInput
@@ -214,15 +214,15 @@ namespace Example
             InputLatencyTelemetry.RecordDrawNodePublished(drawNode, t + 9 * ms);
             InputLatencyTelemetry.RecordSwapCompleted(drawNode, t + 15 * ms);
             var snapshot = InputLatencyTelemetry.ReadAndReset();
-            Print("F8", "collected/applied/swapped", $"{snapshot.CollectedEvents}/{snapshot.AppliedEvents}/{snapshot.SwappedInputFrames}");
-            Print("F8", "max ms enqueue>collect, collect>apply, enqueue>apply, apply>publish, publish>swap, enqueue>swap",
+            Print("input latency", "collected/applied/swapped", $"{snapshot.CollectedEvents}/{snapshot.AppliedEvents}/{snapshot.SwappedInputFrames}");
+            Print("input latency", "max ms enqueue>collect, collect>apply, enqueue>apply, apply>publish, publish>swap, enqueue>swap",
                 $"{snapshot.EnqueueToCollectMaxMs:0.##}, {snapshot.CollectToApplyMaxMs:0.##}, {snapshot.EnqueueToApplyMaxMs:0.##}, {snapshot.ApplyToPublishMaxMs:0.##}, {snapshot.PublishToSwapMaxMs:0.##}, {snapshot.EnqueueToSwapMaxMs:0.##}");
 
             var dropped = new KeyInput();
             InputLatencyTelemetry.RecordEnqueued(dropped, t + 20 * ms);
             InputLatencyTelemetry.RecordDiscarded(dropped);
             InputLatencyTelemetry.RecordApplied(dropped, t + 21 * ms);
-            Print("F8", "discarded input, then applied: applied", InputLatencyTelemetry.ReadAndReset().AppliedEvents);
+            Print("input latency", "discarded input, then applied: applied", InputLatencyTelemetry.ReadAndReset().AppliedEvents);
             InputLatencyTelemetry.EndCapture();
         }
 
@@ -254,7 +254,7 @@ namespace Example
             using (log.Measure("decode-track", 4096))
                 Thread.Sleep(3);
             lock (listener.Events)
-                Print("F9", "events received", string.Join(", ", listener.Events));
+                Print("stutter trace", "events received", string.Join(", ", listener.Events));
         }
 
         private static void trackPreparation()
@@ -276,24 +276,24 @@ namespace Example
                 return true;
             });
             Task.WaitAll(first, second);
-            Print("F10", "ChangeDevice returned", changed);
-            Print("F10", "order", string.Join(" -> ", order));
+            Print("track preparation", "ChangeDevice returned", changed);
+            Print("track preparation", "order", string.Join(" -> ", order));
         }
 
         private static void performanceSwitches()
         {
-            Print("F11", "GraphicsPerformanceSettings.AtlasRegionReuse (DRARAZO_ATLAS_REGION_ALLOCATOR=1)", GraphicsPerformanceSettings.AtlasRegionReuse);
-            Print("F11", "GraphicsPerformanceSettings.CacheStaticChildLifetimes", GraphicsPerformanceSettings.CacheStaticChildLifetimes);
-            Print("F11", "DeferredRendererPerformanceSettings.MidFrameFlush (DRARAZO_DEFERRED_MIDFRAME_FLUSH=1)", DeferredRendererPerformanceSettings.MidFrameFlush);
-            Print("F11", "DeferredRendererPerformanceSettings.MidFrameFlushPercent (DRARAZO_DEFERRED_MIDFRAME_FLUSH_PERCENT=55)", DeferredRendererPerformanceSettings.MidFrameFlushPercent);
-            Print("F11", "DeferredRendererPerformanceSettings.DirectVertexBufferWrites", DeferredRendererPerformanceSettings.DirectVertexBufferWrites);
-            Print("F11", "VeldridRendererPerformanceSettings.CachePipelineLookups", VeldridRendererPerformanceSettings.CachePipelineLookups);
+            Print("performance switches", "GraphicsPerformanceSettings.AtlasRegionReuse (DRARAZO_ATLAS_REGION_ALLOCATOR=1)", GraphicsPerformanceSettings.AtlasRegionReuse);
+            Print("performance switches", "GraphicsPerformanceSettings.CacheStaticChildLifetimes", GraphicsPerformanceSettings.CacheStaticChildLifetimes);
+            Print("performance switches", "DeferredRendererPerformanceSettings.MidFrameFlush (DRARAZO_DEFERRED_MIDFRAME_FLUSH=1)", DeferredRendererPerformanceSettings.MidFrameFlush);
+            Print("performance switches", "DeferredRendererPerformanceSettings.MidFrameFlushPercent (DRARAZO_DEFERRED_MIDFRAME_FLUSH_PERCENT=55)", DeferredRendererPerformanceSettings.MidFrameFlushPercent);
+            Print("performance switches", "DeferredRendererPerformanceSettings.DirectVertexBufferWrites", DeferredRendererPerformanceSettings.DirectVertexBufferWrites);
+            Print("performance switches", "VeldridRendererPerformanceSettings.CachePipelineLookups", VeldridRendererPerformanceSettings.CachePipelineLookups);
         }
 
         private static void readbackSwizzle()
         {
             foreach (var format in new[] { PixelFormat.B8_G8_R8_A8_UNorm, PixelFormat.B8_G8_R8_A8_UNorm_SRgb, PixelFormat.R8_G8_B8_A8_UNorm, PixelFormat.R8_G8_B8_A8_UNorm_SRgb })
-                Print("F12", $"RequiresBgraToRgbaSwizzle({format})", VeldridReadbackFormat.RequiresBgraToRgbaSwizzle(format));
+                Print("readback swizzle", $"RequiresBgraToRgbaSwizzle({format})", VeldridReadbackFormat.RequiresBgraToRgbaSwizzle(format));
 
             try
             {
@@ -301,16 +301,16 @@ namespace Example
             }
             catch (NotSupportedException e)
             {
-                Print("F12", "RequiresBgraToRgbaSwizzle(R16_G16_B16_A16_Float)", e.Message);
+                Print("readback swizzle", "RequiresBgraToRgbaSwizzle(R16_G16_B16_A16_Float)", e.Message);
             }
         }
 
         private static void deviceLossFallback()
         {
             var wrapped = new InvalidOperationException("submit failed", new AggregateException(new TimeoutException(), new GraphicsDeviceLostException()));
-            Print("F13", "ShouldFallback(Vulkan, wrapped device loss)", VulkanDeviceLossRecovery.ShouldFallback(RendererType.Vulkan, wrapped));
-            Print("F13", "ShouldFallback(Deferred_Vulkan, timeout)", VulkanDeviceLossRecovery.ShouldFallback(RendererType.Deferred_Vulkan, new TimeoutException()));
-            Print("F13", "ShouldFallback(OpenGL, device loss)", VulkanDeviceLossRecovery.ShouldFallback(RendererType.OpenGL, new GraphicsDeviceLostException()));
+            Print("device-loss fallback", "ShouldFallback(Vulkan, wrapped device loss)", VulkanDeviceLossRecovery.ShouldFallback(RendererType.Vulkan, wrapped));
+            Print("device-loss fallback", "ShouldFallback(Deferred_Vulkan, timeout)", VulkanDeviceLossRecovery.ShouldFallback(RendererType.Deferred_Vulkan, new TimeoutException()));
+            Print("device-loss fallback", "ShouldFallback(OpenGL, device loss)", VulkanDeviceLossRecovery.ShouldFallback(RendererType.OpenGL, new GraphicsDeviceLostException()));
         }
 
         private class TextureShader : IShader
@@ -336,24 +336,24 @@ namespace Example
             var imageTask = screenshotter.CaptureAsync();
             drawFrame(screenshotter, renderer, 1);
             using (var image = imageTask.Result)
-                Print("F14", "CaptureAsync of a 4x2 red target", $"{image.Width}x{image.Height}, pixel (0,0) = {image[0, 0]}, pixel (3,1) = {image[3, 1]}");
+                Print("screenshots", "CaptureAsync of a 4x2 red target", $"{image.Width}x{image.Height}, pixel (0,0) = {image[0, 0]}, pixel (3,1) = {image[3, 1]}");
 
             var bufferTask = screenshotter.CaptureToBufferAsync(32);
             drawFrame(screenshotter, renderer, 2);
             var (buffer, byteCount) = bufferTask.Result;
-            Print("F14", "CaptureToBufferAsync", $"{byteCount} bytes: {Convert.ToHexString(buffer, 0, byteCount)}");
+            Print("screenshots", "CaptureToBufferAsync", $"{byteCount} bytes: {Convert.ToHexString(buffer, 0, byteCount)}");
 
             using var request = new PersistentScreenshotter.BufferedCaptureRequest { Buffer = new byte[32], ByteCount = 32 };
             var submitTask = screenshotter.SubmitCaptureToBufferAsync(request);
             drawFrame(screenshotter, renderer, 3);
             var (completed, completedCount) = screenshotter.CompleteCaptureToBufferAsync(submitTask.Result).Result;
-            Print("F14", "SubmitCaptureToBufferAsync + CompleteCaptureToBufferAsync", $"{completedCount} bytes into the request's buffer: {Convert.ToHexString(completed, 0, completedCount)}, same buffer: {ReferenceEquals(completed, request.Buffer)}");
+            Print("screenshots", "SubmitCaptureToBufferAsync + CompleteCaptureToBufferAsync", $"{completedCount} bytes into the request's buffer: {Convert.ToHexString(completed, 0, completedCount)}, same buffer: {ReferenceEquals(completed, request.Buffer)}");
 
             target.Alpha = 0;
             imageTask = screenshotter.CaptureAsync();
             bufferTask = screenshotter.CaptureToBufferAsync(32);
             drawFrame(screenshotter, renderer, 4);
-            Print("F14", "capture of a target with nothing to draw", $"image {(imageTask.Result == null ? "none" : "present")}, buffer {bufferTask.Result.ByteCount} bytes");
+            Print("screenshots", "capture of a target with nothing to draw", $"image {(imageTask.Result == null ? "none" : "present")}, buffer {bufferTask.Result.ByteCount} bytes");
         }
 
         private static unsafe void sdlAudioOutput()
@@ -366,17 +366,17 @@ namespace Example
             Buffer.BlockCopy(samples, 0, pcm, 0, pcm.Length);
 
             var output = new LinuxSdlAudioOutput(Bass.CreatePcmChannel(pcm));
-            Print("F15", "SDL audio initialised by the output", SDL3.SDL_WasInit(SDL_InitFlags.SDL_INIT_AUDIO) != 0);
+            Print("SDL audio output", "SDL audio initialised by the output", SDL3.SDL_WasInit(SDL_InitFlags.SDL_INIT_AUDIO) != 0);
             byte[] pulled = SDL3.PullDefaultPlayback(256);
-            Print("F15", "device pulls 256 bytes, equal to the channel's first 256", pulled.AsSpan().SequenceEqual(pcm.AsSpan(0, 256)));
+            Print("SDL audio output", "device pulls 256 bytes, equal to the channel's first 256", pulled.AsSpan().SequenceEqual(pcm.AsSpan(0, 256)));
             pulled = SDL3.PullDefaultPlayback(512);
-            Print("F15", "device pulls 512 more: the channel's last 256, then silence", pulled.AsSpan(0, 256).SequenceEqual(pcm.AsSpan(256)) && pulled.AsSpan(256).IndexOfAnyExcept((byte)0) < 0);
+            Print("SDL audio output", "device pulls 512 more: the channel's last 256, then silence", pulled.AsSpan(0, 256).SequenceEqual(pcm.AsSpan(256)) && pulled.AsSpan(256).IndexOfAnyExcept((byte)0) < 0);
             pulled = SDL3.PullDefaultPlayback(10);
-            Print("F15", "device pulls 10 bytes: pulled, and left queued of the whole frames put", $"{pulled.Length}, {SDL3.DefaultPlaybackQueuedBytes} (16 put)");
+            Print("SDL audio output", "device pulls 10 bytes: pulled, and left queued of the whole frames put", $"{pulled.Length}, {SDL3.DefaultPlaybackQueuedBytes} (16 put)");
             output.Suspend();
-            Print("F15", "after Suspend the device pulls", $"{SDL3.PullDefaultPlayback(64).Length} bytes");
+            Print("SDL audio output", "after Suspend the device pulls", $"{SDL3.PullDefaultPlayback(64).Length} bytes");
             output.Dispose();
-            Print("F15", "after Dispose SDL audio is initialised", SDL3.SDL_WasInit(SDL_InitFlags.SDL_INIT_AUDIO) != 0);
+            Print("SDL audio output", "after Dispose SDL audio is initialised", SDL3.SDL_WasInit(SDL_InitFlags.SDL_INIT_AUDIO) != 0);
         }
     }
 }

@@ -12,26 +12,26 @@ namespace Example
             Console.WriteLine("== Part 002: relax helpers ==");
 
             foreach (double skill in new[] { 100.0, 275, 400 })
-                Print("R1", $"RxAccuracyGate.Multiplier({skill})", RxAccuracyGate.Multiplier(skill));
+                Print("accuracy gate", $"RxAccuracyGate.Multiplier({skill})", RxAccuracyGate.Multiplier(skill));
 
             foreach (float cs in new[] { 4f, 7f })
             {
-                Print("R2", $"ReferenceCs({cs})", RxCsGain.ReferenceCs(cs));
-                Print("R2", $"ReferenceCs({cs}, HR)", RxCsGain.ReferenceCs(cs, true));
+                Print("CS gain", $"ReferenceCs({cs})", RxCsGain.ReferenceCs(cs));
+                Print("CS gain", $"ReferenceCs({cs}, HR)", RxCsGain.ReferenceCs(cs, true));
             }
 
-            Print("R2", "Diameter(CS 4)", RxCsGain.Diameter(4));
+            Print("CS gain", "Diameter(CS 4)", RxCsGain.Diameter(4));
             foreach (double referencePp in new[] { 500.0, 2500 })
             {
-                Print("R2", $"Weight({referencePp})", RxCsGain.Weight(referencePp));
-                Print("R2", $"Multiplier(gain 1.2, {referencePp})", RxCsGain.Multiplier(1.2, referencePp));
+                Print("CS gain", $"Weight({referencePp})", RxCsGain.Weight(referencePp));
+                Print("CS gain", $"Multiplier(gain 1.2, {referencePp})", RxCsGain.Multiplier(1.2, referencePp));
             }
 
-            Print("R2", "Multiplier(gain 0.9, 500)", RxCsGain.Multiplier(0.9, 500));
+            Print("CS gain", "Multiplier(gain 0.9, 500)", RxCsGain.Multiplier(0.9, 500));
 
-            Print("R3", "Multiplier(native 4, played 3, default strength)", RxCsReduction.Multiplier(4, 3, RxCsReduction.DEFAULT_STRENGTH));
-            Print("R3", "Multiplier(native 4, played 5, default strength)", RxCsReduction.Multiplier(4, 5, RxCsReduction.DEFAULT_STRENGTH));
-            Print("R3", "Multiplier(native 4, played 3, strength 0)", RxCsReduction.Multiplier(4, 3, 0));
+            Print("CS reduction", "Multiplier(native 4, played 3, default strength)", RxCsReduction.Multiplier(4, 3, RxCsReduction.DEFAULT_STRENGTH));
+            Print("CS reduction", "Multiplier(native 4, played 5, default strength)", RxCsReduction.Multiplier(4, 5, RxCsReduction.DEFAULT_STRENGTH));
+            Print("CS reduction", "Multiplier(native 4, played 3, strength 0)", RxCsReduction.Multiplier(4, 3, 0));
 
             // Section 0 (up to 1000 ms) holds a stream, 100 ms apart and 30 px apart; section 1 holds three jumps 300 ms apart.
             var hitObjects = new List<DrarazoPpRxCs.RxHitObject>();
@@ -53,10 +53,10 @@ namespace Example
                     FirstSectionEnd = 1000,
                 },
             };
-            Print("R4", "StreamNotes", string.Join("", RxStreamMapNerf.StreamNotes(beatmap).Select(s => s ? 'S' : '.')));
-            Print("R4", "StreamShare(stream section, jump section)", RxSectionTypes.StreamShare(beatmap, result));
-            Print("R4", "SectionShares(3, 5, 5, 1)", string.Join(", ", RxSectionTypes.SectionShares(new[] { 3f, 5f, 5f, 1f }).Select(s => s.ToString("0.####"))));
-            Print("R4", "SectionShares(0, 0, 0)", string.Join(", ", RxSectionTypes.SectionShares(new[] { 0f, 0f, 0f })));
+            Print("section types", "StreamNotes", string.Join("", RxStreamMapNerf.StreamNotes(beatmap).Select(s => s ? 'S' : '.')));
+            Print("section types", "StreamShare(stream section, jump section)", RxSectionTypes.StreamShare(beatmap, result));
+            Print("section types", "SectionShares(3, 5, 5, 1)", string.Join(", ", RxSectionTypes.SectionShares(new[] { 3f, 5f, 5f, 1f }).Select(s => s.ToString("0.####"))));
+            Print("section types", "SectionShares(0, 0, 0)", string.Join(", ", RxSectionTypes.SectionShares(new[] { 0f, 0f, 0f })));
         }
     }
 }

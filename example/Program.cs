@@ -20,7 +20,7 @@ namespace Example
 
         public static void Print(string job, string what, object? result)
         {
-            Console.WriteLine($"{job} {what} -> {result ?? "null"}");
+            Console.WriteLine($"{job}: {what} -> {result ?? "null"}");
         }
     }
 }

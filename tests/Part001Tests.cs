@@ -33,7 +33,7 @@ namespace Tests
             var a = allocator.Allocate(60, 60, 0);
             Assert.Equal(rect(0, 0, 60, 60), a);
             Assert.Equal(rect(60, 0, 30, 30), allocator.Allocate(30, 30, 0));
-            // fault 1: the row cursor must not hand out space that is still in use
+            // the row cursor must not hand out space that is still in use
             Assert.Null(allocator.Allocate(50, 50, 0));
             Assert.Equal(rect(0, 60, 50, 30), allocator.Allocate(50, 30, 0));
             Assert.Null(allocator.Allocate(101, 1, 0));

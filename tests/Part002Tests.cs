@@ -24,7 +24,7 @@ namespace Tests
         {
             Assert.Equal(5f, RxCsGain.ReferenceCs(7));
             Assert.Equal(5.2f, RxCsGain.ReferenceCs(4, true), 4);
-            // fault 2: Hard Rock applies to the native CS, capped at 10
+            // Hard Rock applies to the native CS, capped at 10
             Assert.Equal(9.1f, RxCsGain.ReferenceCs(7, true), 4);
             Assert.Equal(10f, RxCsGain.ReferenceCs(9, true));
             Assert.Equal(72.96, RxCsGain.Diameter(4), 3);

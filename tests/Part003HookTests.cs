@@ -98,7 +98,7 @@ namespace Tests
         [Fact]
         public void ToolbarAndWebOverlayHooks()
         {
-            // P6: the web view shows the page; the profile path comes from the id, then the username, then the lookup
+            // the web view shows the page; the profile path comes from the id, then the username, then the lookup
             Assert.False(WebOverlayRedirect.TryOpenWebOverlay(new DashboardOverlay()));
             Assert.Equal("https://lobby.example/friends", SelterelNativeOverlay.CurrentPage);
             WebOverlayRedirect.TryOpenWebOverlay(new UserProfileOverlay(new APIUser { Id = 77, Username = "name" }, new GetUserRequest("88")));
@@ -110,7 +110,7 @@ namespace Tests
             Assert.False(WebOverlayRedirect.TryOpenWebOverlay(new UserProfileOverlay(null)));
             Assert.Equal("https://lobby.example/profile/a%20b", SelterelNativeOverlay.CurrentPage);
 
-            // P5: a click opens the profile, or the login for a guest
+            // a click opens the profile, or the login for a guest
             var login = new LoginOverlay();
             var game = new OsuGame();
             var user = new APIUser { Id = 501 };
