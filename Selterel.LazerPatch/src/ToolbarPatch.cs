@@ -166,8 +166,7 @@ public static class ToolbarPatch
             // Parent is null.
             while (target is not null && method is null)
             {
-                // The lambda parameter shadows the outer method variable.
-                method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(method => method.Name == "ShowUser" && method.GetParameters().Length == 1 && method.GetParameters()[0].ParameterType.IsAssignableFrom(user.GetType()));
+                method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(candidate => candidate.Name == "ShowUser" && candidate.GetParameters().Length == 1 && candidate.GetParameters()[0].ParameterType.IsAssignableFrom(user.GetType()));
                 if (method is null)
                     target = target.GetType().GetProperty("Parent", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(target);
             }

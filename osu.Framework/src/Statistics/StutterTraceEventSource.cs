@@ -9,7 +9,7 @@ namespace osu.Framework.Statistics
     /// <summary>
     /// Low-overhead ETW/EventPipe markers for runtime and stutter analysis.
     /// </summary>
-    [EventSource(Name = "Drarazo-Stutter")]
+    [EventSource(Name = PROVIDER_NAME)]
     public sealed class StutterTraceEventSource : EventSource
     {
         public const string PROVIDER_NAME = "Drarazo-Stutter";
